@@ -1,3 +1,3 @@
 namespace SolviVel.Brokers;
 
-public enum BrokerOrderState { Working, PartFilled, Filled, Cancelled, Rejected }
+public enum BrokerOrderState { Working, PartFilled, Filled, Cancelled, Rejected, Activated }

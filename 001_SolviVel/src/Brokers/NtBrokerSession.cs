@@ -467,10 +467,9 @@ public sealed class NtBrokerSession : IBrokerSession, IAsyncDisposable, IArmable
             // A tag that is unknown or already closed is left alone and no event fires.
             if (orders.TryGetValue(m.Tag, out var o) && o.IsOpen)
             {
-                var next = o with { State = BrokerOrderState.Rejected, Reason = m.Error };
-                // When the add-on did not know the real position, this stays null, not 0.
-                next.RealPosition = m.RealKnown ? m.Real : null;
-                next.Unchecked = m.Code == "unchecked";
+                // When the add-on did not know the real position, RealPosition stays null, not 0.
+                var next = o with { State = BrokerOrderState.Rejected, Reason = m.Error,
+                    RealPosition = m.RealKnown ? m.Real : null, Unchecked = m.Code == "unchecked" };
                 failed = next;
                 orders[m.Tag] = failed;
             }
