@@ -51,6 +51,8 @@ public sealed class Follower
 
     /// <summary>Circumstance the user should see; empty when fine.</summary>
     public string Warning => warning;
+    /// <summary>Why the last order could not be sent or did not fill; empty until one failed.</summary>
+    public string LastError { get; private set; } = "";
     /// <summary>
     /// A single reader runs every piece of work in order.
     /// </summary>
@@ -832,7 +834,7 @@ public sealed class Follower
         // a sequence number shared by all followers. Reconcile recognizes the bridge's orders by
         // the "SP:" prefix.
         var request = new OrderRequest(TagPrefix + RunId + Interlocked.Increment(ref tagSeq).ToString(System.Globalization.CultureInfo.InvariantCulture),
-            book.Symbol, book.Exchange, side, BrokerOrderType.Market, qty, 0, 0, "DAY", book.Instrument, cop, IsExit: exit);
+            book.Symbol, book.Exchange, side, BrokerOrderType.Market, qty, 0, 0, "DAY", book.Instrument, cop, Exit: exit);
 
         var sentMs = Environment.TickCount64;
         // LastFillMs is also set at send, so a book's last activity counts from the send until a
@@ -898,7 +900,7 @@ public sealed class Follower
         var side = has > 0 ? Side.Sell : Side.Buy;
         var qty = Math.Abs(has);
         var request = new OrderRequest(TagPrefix + RunId + Interlocked.Increment(ref tagSeq).ToString(System.Globalization.CultureInfo.InvariantCulture),
-            symbol, exchange, side, BrokerOrderType.Market, qty, 0, 0, "DAY", book?.Instrument ?? "", has > 0 ? "Sell" : "BuyToCover", IsExit: true);
+            symbol, exchange, side, BrokerOrderType.Market, qty, 0, 0, "DAY", book?.Instrument ?? "", has > 0 ? "Sell" : "BuyToCover", Exit: true);
         Log.Warn($"{Name}: {symbol}: the leader is flat but this account still holds {has:+0;-0;0}: closing all of it at market ({side} {qty}; " +
             "setting \"Close what followers still hold when the leader is flat\").");
         try
@@ -974,7 +976,7 @@ public sealed class Follower
             if (o.State != BrokerOrderState.Filled) Report(o.Symbol, "wait", $"{order}: {filled} of {total} filled so far @ {Price(o.AvgFill)}, waiting for the rest", false);
         }
 
-        if (o.State is BrokerOrderState.Filled or BrokerOrderState.Canceled or BrokerOrderState.Rejected)
+        if (o.State is BrokerOrderState.Filled or BrokerOrderState.Cancelled or BrokerOrderState.Rejected)
         {
             // On a final state, whatever did not fill leaves Pending. For a Filled order Remaining
             // is already 0.
@@ -1095,6 +1097,7 @@ public sealed class Follower
         // A failure stays out of the log only when it is an owed exit and the retry was quiet, and
         // the text matches the last one word for word. Any new wording is logged.
         var quietRetry = owed && book.LastRetryQuiet && text == book.OwedLastText;
+        LastError = text;
         if (exit && book.Closing && !owed) // a not-ticked close that did not happen is said as what it is, not as an ordinary failed exit
         {
             text = text.TrimEnd('.') + ": the close of the copied trade (not ticked in Quataro) did NOT go through. CHECK THIS ACCOUNT";

@@ -25,6 +25,8 @@ public sealed class FollowerConfig
     public string? Accounts { get; set; }
     /// <summary>The accounts the login listed when last seen, ';'-separated.</summary>
     public string AccountsSeen { get; set; } = "";
+    /// <summary>Written only when true: an entry without it is one whose rows carry their account ids.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool RowsWithoutAccountIds { get; set; }
     /// <summary>A follower that copies only where a copy plan ticks it.</summary>
     public bool DefaultOff { get; set; }

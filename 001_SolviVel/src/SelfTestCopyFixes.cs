@@ -741,8 +741,8 @@ public static class SelfTestCopyFixes
             // The filled figure is what the order reports as filled so far, capped at its size;
             // with qty absent it is the whole order.
             filled = qty < 0 ? r.Qty : Math.Min(qty, r.Qty);
-            if (moveAccount) Move(r.Symbol, r.Side == OrderSide.Buy ? filled : -filled);
-            state = filled >= r.Qty ? BrokerOrderState.Filled : BrokerOrderState.PartiallyFilled;
+            if (moveAccount) Move(r.Symbol, r.Side == Side.Buy ? filled : -filled);
+            state = filled >= r.Qty ? BrokerOrderState.Filled : BrokerOrderState.PartFilled;
             // The event is raised after gate is released, so a handler that calls back into this
             // broker (Positions, PlaceAsync) does not run under the lock.
             OrderChanged?.Invoke(new BrokerOrder(id, r.ClientTag, r.Symbol, r.Exchange, r.Side, r.Type,

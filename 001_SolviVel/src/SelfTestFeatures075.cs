@@ -58,8 +58,8 @@ public static class SelfTestFeatures075
     static async System.Threading.Tasks.Task UntickedAsync(System.Action<string, bool> check,
         System.Threading.CancellationToken ct, List<System.Threading.Tasks.Task> running)
     {
-        var rig = await SelfTestCopyFixes.StartAsync(ct, running, sessions: 0,
-            parity: true, names: new[] { "U-ON", "U-OFF" });
+        var rig = await SelfTestCopyFixes.StartAsync(ct, running, settleSeconds: 0,
+            copyNews: true, names: new[] { "U-ON", "U-OFF" });
         var f1 = rig.F("U-ON");
         var f2 = rig.F("U-OFF");
         var b1 = rig.B("U-ON");
@@ -85,7 +85,7 @@ public static class SelfTestFeatures075
               + "market: exactly what the bridge copied (Sell 2), never his own contract on top, "
               + "before the leader moves",
             closed && close != null && close.Exit && close.Side == Side.Sell && close.Qty == 2
-            && close.Type == OrderType.Market && f1.Holding("NQZ6") == 2 && b1.Placed.Count == 1);
+            && close.Type == BrokerOrderType.Market && f1.Holding("NQZ6") == 2 && b1.Placed.Count == 1);
         check("...and said in its row and the window's Log (\"not ticked in Quataro: closing the +2 "
               + "the bridge copied here at market\")",
             await SelfTestCopyFixes.Until(() => rig.Lines("f_copy").Any(l =>
@@ -245,7 +245,7 @@ public static class SelfTestFeatures075
 
         // rule 4: a bridge (re)start holding what matches the leader is NOT taken over: the
         // bridge did not copy it this run, it may be his own trade
-        rig = await SelfTestCopyFixes.StartAsync(ct, running, sessions: 0, parity: true, names: new[] { "U-NEW" });
+        rig = await SelfTestCopyFixes.StartAsync(ct, running, settleSeconds: 0, copyNews: true, names: new[] { "U-NEW" });
         var fresh = rig.F("U-NEW");
         var bNew = rig.B("U-NEW");
         // The account is unticked and holds +2 before the snapshot arrives. The bridge therefore
@@ -274,7 +274,7 @@ public static class SelfTestFeatures075
 
         // e5: an account unticked in every tab gets nothing on any instrument
         bNew.Set("NQZ6", 0);
-        rig = await SelfTestCopyFixes.StartAsync(ct, running, sessions: 0, parity: true, names: new[] { "U-ANY" });
+        rig = await SelfTestCopyFixes.StartAsync(ct, running, settleSeconds: 0, copyNews: true, names: new[] { "U-ANY" });
         var bAny = rig.B("U-ANY");
         // a blanket row plus rows for each instrument the test trades
         rig.Config.Copy.Clear();
@@ -312,7 +312,7 @@ public static class SelfTestFeatures075
     static async System.Threading.Tasks.Task FlattenOneAsync(System.Action<string, bool> check,
         System.Threading.CancellationToken ct, List<System.Threading.Tasks.Task> running)
     {
-        var rig = await SelfTestCopyFixes.StartAsync(ct, running, sessions: 0, parity: true,
+        var rig = await SelfTestCopyFixes.StartAsync(ct, running, settleSeconds: 0, copyNews: true,
             names: new[] { "FO-1", "FO-2" });
         var f1 = rig.F("FO-1");
         var f2 = rig.F("FO-2");

@@ -11,7 +11,6 @@ using System.Text.Json;
 using Google.Protobuf;
 using SolviVel.Brokers;
 using SolviVel.Brokers.Rithmic;
-using Renlarex = global::Renlarex;
 
 namespace SolviVel
 {
@@ -83,7 +82,7 @@ namespace SolviVel
 				int tries = mock.LoginAttempts;
 				string said13 = await Attempt("R-k13", "mocknoapi2", "pw-k13"), saidRej = await Attempt("R-rej", "mockreject", "pw-rej");
 				string saidRej2 = await Attempt("R-rej2", "mockreject", "pw-rej");
-				var recorded13 = RithmicSession.RefusalOf("mocknoapi2", "Rithmic Test", "pw-k13"), recordedRej = RithmicSession.RefusalOf("mockreject", "Rithmic Test", "pw-rej");
+				var recorded13 = RithmicSession.RefusalOf("mocknoapi2", "Rithmic Test", "pw-k13"); var recordedRej = RithmicSession.RefusalOf("mockreject", "Rithmic Test", "pw-rej");
 				check("a login refused just now keeps who, when, which plant and Rithmic's words, and says at once what 13 means",
 					recorded13 is not null && recorded13.Follower == "R-k13" && recorded13.Plant == "order" && recorded13.Words == "13; permission denied" && !recorded13.Reject
 					&& !recorded13.FromFile && said13.Contains(@"""13; permission denied""") && said13.Contains("the User ID and password are fine") && said13.Contains("at " + Said(recorded13)));
@@ -172,7 +171,7 @@ namespace SolviVel
 				{
 					Log.Tap = tapEcho;
 				}
-				var savedEcho = RithmicSession.RefusalOf("mockecho", "Rithmic Test", "Ech0-Pw-4471"), savedEcho2 = RithmicSession.RefusalOf("mockecho2", "Rithmic Test", "Ech0-Pw-4471");
+				var savedEcho = RithmicSession.RefusalOf("mockecho", "Rithmic Test", "Ech0-Pw-4471"); var savedEcho2 = RithmicSession.RefusalOf("mockecho2", "Rithmic Test", "Ech0-Pw-4471");
 				string written = Secrets.ReadProtectedText(refusalsTemp) ?? "";
 				check("a password in Rithmic's words (a Reject or a login answer) is taken out before they are kept or shown: not in the answer (the follower's status and bridge.log line), the refusal, refused-logins.bin or the log",
 					savedEcho is not null && savedEcho.Words == @"9; bad login request for mockecho with (the password)" && saidEcho.Contains(@"with (the password)") && savedEcho2 is not null && savedEcho2.Words == @"7; invalid password (the password)" && saidEchoSame.Contains(@"""7; invalid password (the password)""")
@@ -194,6 +193,17 @@ namespace SolviVel
 				mock.RejectUsers.TryRemove("mockecho", out _);
 				mock.EchoPasswordUsers.TryRemove("mockecho2", out _);
 				try { File.Delete(refusalsTemp); } catch { }
+			}
+
+			// One follower's login with this User ID and password on "Rithmic Test": what it
+			// answers, its refusal or its status.
+			async Task<string> Attempt(string follower, string user, string password)
+			{
+				var session = new RithmicSession(new FollowerConfig
+					{ Name = follower, Broker = "rithmic", SystemName = "Rithmic Test", User = user }, bridge, () => password);
+				try { await session.ConnectAsync(ct); return session.StatusNote; }
+				catch (InvalidOperationException ex) { return ex.Message; }
+				finally { await session.DisposeAsync(); }
 			}
 		}
 
@@ -394,8 +404,8 @@ namespace SolviVel
 			}
 		}
 
-		internal static bool OneBuy(Renlarex.RequestNewOrder o, int qty) => o.TransactionType == Renlarex.RequestNewOrder.Types.TransactionType.Buy && o.Quantity == qty;
-		internal static bool OneSell(Renlarex.RequestNewOrder o, int qty) => o.TransactionType == Renlarex.RequestNewOrder.Types.TransactionType.Sell && o.Quantity == qty;
+		internal static bool IsBuy(Renlarex.RequestNewOrder o, int qty) => o.TransactionType == Renlarex.RequestNewOrder.Types.TransactionType.Buy && o.Quantity == qty;
+		internal static bool IsSell(Renlarex.RequestNewOrder o, int qty) => o.TransactionType == Renlarex.RequestNewOrder.Types.TransactionType.Sell && o.Quantity == qty;
 
 		// A local time's UTC ticks, as a refusal keeps them.
 		internal static long Ticks(DateTime local) => local.ToUniversalTime().Ticks;

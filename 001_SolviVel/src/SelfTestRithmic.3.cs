@@ -373,8 +373,9 @@ public static partial class SelfTestRithmic
                     var pause = SnapshotDelayFor.TryGetValue(account, out var per) ? per : SnapshotDelayMs;
                     if (pause > 0) await Task.Delay(pause);
                     // Keys are "account|symbol". The "|" in the prefix keeps one account from
-                    // matching another whose name merely begins the same way.
-                    foreach (var kv in positions.Where(kv => account == "*" || kv.Key.StartsWith(account + "|")))
+                    // matching another whose name merely begins the same way. SnapshotLeavesOut
+                    // sends a snapshot that names no row at all.
+                    foreach (var kv in positions.Where(kv => !SnapshotLeavesOut && (account == "*" || kv.Key.StartsWith(account + "|"))))
                     {
                         var (acct, sym) = Split(kv.Key);
                         if (account == "*" || acct == account)

@@ -75,7 +75,7 @@ public static partial class SelfTestRithmic
         public readonly ConcurrentDictionary<string, (string Symbol, int Net)> LiveRowBeforeSnapshotEnd = new();
         public readonly List<string> SnapshotAccounts = new();
         public readonly ConcurrentDictionary<string, int> OrderSubscriptions = new();
-        public readonly List<(string, int)> LoginLog = new();
+        public readonly List<(string User, int Infra)> LoginLog = new();
         public string LastAppName = "";
         public readonly ConcurrentDictionary<string, int> AttemptsByUser = new();
         public readonly ConcurrentQueue<(string, string)> OrderLoginsTried = new();

@@ -4,7 +4,7 @@ namespace SolviVel;
 
 public static partial class SelfTestRithmic
 {
-    static async Task ProductionDirectory(Action<string, bool> check)
+    static async Task ProductionDirectoryAsync(Action<string, bool> check)
     {
         await using var directory = new MockRithmic();
         await using var production = new MockRithmic();

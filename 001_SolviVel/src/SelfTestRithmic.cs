@@ -99,7 +99,7 @@ public static partial class SelfTestRithmic
             // --- leader adds 2 more -> one more market order for the difference ---
             engine.Post(Leader(3, "NQ"));
             check("leader adds 2: the follower buys 2 more",
-                await Until(() => mock.NewOrders.Count == 2 && mock.NewOrders[1].Qty == 2, 3000));
+                await Until(() => mock.NewOrders.Count == 2 && mock.NewOrders[1].Quantity == 2, 3000));
 
             // --- copying switch in NinjaTrader turned back off: disarm ---
             engine.Post(Armed(false));
@@ -115,7 +115,7 @@ public static partial class SelfTestRithmic
             // cache.
             engine.Post(Leader(0, "NQ"));
             check("while disarmed, the leader's exit is still copied in full (sell 3)",
-                await Until(() => mock.NewOrders.Count == 3 && mock.NewOrders[2].Qty == 3, 3000));
+                await Until(() => mock.NewOrders.Count == 3 && mock.NewOrders[2].Quantity == 3, 3000));
             check("...after re-reading the real position from Rithmic first (rule 10)",
                 mock.PnlSnapshots > snapshotsBefore);
 
@@ -130,7 +130,7 @@ public static partial class SelfTestRithmic
                 Cached("NQZ6") == 0);
             engine.Post(Leader(0, "NQ"));
             check("the exit re-reads the real position and goes out in full anyway (sell 2)",
-                await Until(() => mock.NewOrders.Count == 5 && mock.NewOrders[4].Qty == 2, 3000));
+                await Until(() => mock.NewOrders.Count == 5 && mock.NewOrders[4].Quantity == 2, 3000));
             mock.PnlUpdatesPaused = false;
             await mock.PublishPositionsAsync();
             engine.Post(Leader(1, "NQ"));
@@ -294,7 +294,7 @@ public static partial class SelfTestRithmic
 
             // --- moving and cancelling a resting order ---
             string basket = await session.PlaceAsync(new OrderRequest("SP:x:r1", "NQZ6", "CME", Side.Buy,
-                  BrokerOrderType.Limit, 1, 19000, 0, "GTC", "", "", reduceOnly: false), cts.Token);
+                  BrokerOrderType.Limit, 1, 19000, 0, "GTC", "", "", Exit: false), cts.Token);
             await session.ModifyAsync(basket, 1, 19010, 0, cts.Token);
             check("a resting order can be moved, naming the right order and price",
                 mock.Modifies.Count == 1 && mock.Modifies[0].BasketId == basket && mock.Modifies[0].Price == 19010
@@ -309,7 +309,7 @@ public static partial class SelfTestRithmic
             // Tagged without the "SP:" prefix of the bridge's orders, so the cancel below shows
             // that Flatten All also reaches orders the bridge did not place.
             string manualBasket = await session.PlaceAsync(new OrderRequest("manual-1", "NQZ6", "CME", Side.Buy,
-                  BrokerOrderType.Limit, 1, 19000, 0, "GTC", "", "", reduceOnly: false), cts.Token);
+                  BrokerOrderType.Limit, 1, 19000, 0, "GTC", "", "", Exit: false), cts.Token);
             int newBefore = mock.NewOrders.Count;
             int snapsBefore = mock.PnlSnapshots;
             engine.Post(new LeaderMessage { Type = "flatten_all" });
@@ -412,10 +412,10 @@ public static partial class SelfTestRithmic
             // holding of 1. A further reduce-only sell of 1 would then go beyond what the account
             // holds.
             string resting = await session.PlaceAsync(new OrderRequest("SP:x:w1", "NQZ6", "CME", Side.Sell,
-                  BrokerOrderType.Limit, 1, 25000, 0, "DAY", "", "", reduceOnly: false), cts.Token);
+                  BrokerOrderType.Limit, 1, 25000, 0, "DAY", "", "", Exit: false), cts.Token);
             string refusedExit = "";
             try { await session.PlaceAsync(new OrderRequest("SP:x:w2", "NQZ6", "CME", Side.Sell,
-                      BrokerOrderType.Market, 1, 0, 0, "DAY", "", "", reduceOnly: true), cts.Token); }
+                      BrokerOrderType.Market, 1, 0, 0, "DAY", "", "", Exit: true), cts.Token); }
             catch (ExitRefusedException ex) { refusedExit = ex.Message; }
             check("the exit check counts the bridge's exits already working, so two exits cannot flip the account",
                 refusedExit.Contains("already on its way out"));
@@ -438,7 +438,7 @@ public static partial class SelfTestRithmic
             var settled = new ConcurrentQueue<BrokerOrder>();
             session.OrderChanged += order => settled.Enqueue(order);
             string gone = await session.PlaceAsync(new OrderRequest("SP:x:gone", "NQZ6", "CME", Side.Buy,
-                  BrokerOrderType.Limit, 1, 19000, 0, "DAY", "", "", reduceOnly: false), cts.Token);
+                  BrokerOrderType.Limit, 1, 19000, 0, "DAY", "", "", Exit: false), cts.Token);
             mock.DropAll();
             await Until(() => !session.IsConnected, 4000);
             // Fills the order at the mock while the session is disconnected, so the session can
@@ -646,20 +646,20 @@ public static partial class SelfTestRithmic
             int sentBefore = mock.NewOrders.Count;
             string refusedWith = "";
             try { await manual.PlaceAsync(new OrderRequest("SP:x:0", "NQZ6", "CME", Side.Buy,
-                      BrokerOrderType.Market, 1, 0, 0, "DAY", "", "", reduceOnly: false), cts.Token); }
+                      BrokerOrderType.Market, 1, 0, 0, "DAY", "", "", Exit: false), cts.Token); }
             catch (InvalidOperationException ex) { refusedWith = ex.Message; }
             check("a disarmed Rithmic session refuses an entry even when asked directly",
                 refusedWith.Contains("not copying yet: NinjaTrader is starting or not linked")
                 && mock.NewOrders.Count == sentBefore);
             refusedWith = "";
             try { await manual.PlaceAsync(new OrderRequest("SP:x:e", "NQZ6", "CME", Side.Sell,
-                      BrokerOrderType.Market, 1, 0, 0, "DAY", "", "", reduceOnly: true), cts.Token); }
+                      BrokerOrderType.Market, 1, 0, 0, "DAY", "", "", Exit: true), cts.Token); }
             catch (InvalidOperationException ex) { refusedWith = ex.Message; }
             check("...and an exit with nothing to exit, so it cannot open a short",
                 refusedWith.Contains("larger than the real position") && mock.NewOrders.Count == sentBefore);
             manual.SetArmed(true);
             await manual.PlaceAsync(new OrderRequest("SP:x:1", "NQZ6", "CME", Side.Buy,
-                  BrokerOrderType.Limit, 1, 19000, 0, "DAY", "", "", reduceOnly: false), cts.Token);
+                  BrokerOrderType.Limit, 1, 19000, 0, "DAY", "", "", Exit: false), cts.Token);
             check("orderEntry \"Manual\" is sent as manual, and DAY as day",
                 mock.NewOrders[^1].ManualOrAuto == RequestNewOrder.Types.OrderPlacement.Manual
                 && mock.NewOrders[^1].Duration == RequestNewOrder.Types.Duration.Day);

@@ -51,8 +51,8 @@ public static class SelfTestRithmicAuto
     {
         static FollowerConfig F(string own) => new() { Name = "P", Broker = "rithmic", User = "u", SystemName = "s", AccountId = own };
         check("auto: the ids bridge.json keeps are Rithmic's, in its order, each once; one with a character no account id has is not kept",
-              RithmicAccounts.Fit(["B-2", " A1 ", "B-2", "", "x;y", "C/3", "all"]).Usable.SequenceEqual(["B-2", "A1"])
-              && RithmicAccounts.Fit(["B-2", " A1 ", "B-2", "", "x;y", "C/3", "all"]).Unusable.SequenceEqual(["x;y", "C/3", "all"])
+              RithmicAccounts.Fit(["B-2", " A1 ", "B-2", "", "x;y", "C/3", "all"]).Accounts.SequenceEqual(["B-2", "A1"])
+              && RithmicAccounts.Fit(["B-2", " A1 ", "B-2", "", "x;y", "C/3", "all"]).Unaddressed.SequenceEqual(["x;y", "C/3", "all"])
               && RithmicAccounts.SameIds(["A", "B"], ["B", "A"]) && !RithmicAccounts.SameIds(["A"], ["A", "B"]));
         check("auto: a login of one account that is the connection's own (or with no own account) is one account, as before; anything else brings every account in",
               RithmicAccounts.OneAccount("", ["A"]) && RithmicAccounts.OneAccount("A", ["A"]) && RithmicAccounts.OneAccount("", []) && !RithmicAccounts.OneAccount("B", ["A"]) && !RithmicAccounts.OneAccount("", ["A", "B"]) && !RithmicAccounts.OneAccount("A", ["A", "B"]));
@@ -177,7 +177,7 @@ public static class SelfTestRithmicAuto
         await mock.PublishAccountUpdateAsync("mauto", "AU3", "modify_account", "Active");
         check("auto A5: ...and an update saying it is active again brings it back as a row",
               await Until(() => rig.V("R-AU AU3") is { IsConnected: true, PositionsKnown: true }, 10000)
-              && RithmicAccounts.SameIds(RithmicAccounts.Parse(rig.Saved("R-AU")?.AccountsSeen).Ids, ["AU1", "AU3", "AU4"]));
+              && RithmicAccounts.SameIds(RithmicAccounts.Parse(rig.Saved("R-AU")?.AccountsSeen).ids, ["AU1", "AU3", "AU4"]));
         await mock.PublishAccountUpdateAsync("mauto", "AU4", "remove_account_from_user");
         mock.AccountsOf["mauto"] = ["AU1", "AU3"];
         await Until(() => rig.F("R-AU AU4") == null, 8000);
@@ -221,7 +221,7 @@ public static class SelfTestRithmicAuto
         await mock.PublishAccountUpdateAsync("mauto", "AU9", "add_account", "", "someone-else");
         await Task.Delay(500);
         check("auto A7: an account update naming another user is not followed (no row, bridge.json unchanged)",
-              rig.F("R-AU AU9") == null && RithmicAccounts.SameIds(RithmicAccounts.Parse(rig.Saved("R-AU")?.AccountsSeen).Ids, ["AU1", "AU3"])
+              rig.F("R-AU AU9") == null && RithmicAccounts.SameIds(RithmicAccounts.Parse(rig.Saved("R-AU")?.AccountsSeen).ids, ["AU1", "AU3"])
               && logged.Any(l => l.Contains("about another user")));
 
         // once an account is let go while the session runs, a row without an account id is not counted for the account left
@@ -987,7 +987,7 @@ public static class SelfTestRithmicAuto
         public bool InFile(string text) => File.ReadAllText(Path).Contains(text);
 
         /// <summary>The status text the add-on shows next to the row.</summary>
-        public string Status(string name) => Engine.StatusLines().FirstOrDefault(l => l.Name == name).Status ?? "";
+        public string Status(string name) => Engine.StatusLines().FirstOrDefault(l => l.Name == name).Json ?? "";
 
         public void Mark() => mark = lines.Count;
 

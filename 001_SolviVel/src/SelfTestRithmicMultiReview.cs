@@ -201,7 +201,7 @@ public static class SelfTestRithmicMultiReview
                 && mock.RealPosition("NQZ6", "SOLO1") == 0 && mock.RealPosition("NQZ6", "SIB6") == 0);
             // This login count is taken before the forced logout. The check then requires exactly
             // one more after Connect.
-            var loginsBefore = mock.LoginsOf("msib", sessionType: 2);
+            var loginsBefore = mock.LoginsOf("msib", infra: 2);
             await mock.ForceLogoutAsync("msib");
             var allOut = await Until(() => mine.All(n => Link(n) is { ForcedOut: true, IsConnected: false }), 5000);
             // Remove is tried while "P SIB2" still holds the copied trade. The refusal and the
@@ -212,7 +212,7 @@ public static class SelfTestRithmicMultiReview
             check("multi review ORD-1: Rithmic logs every session of the login out; Connect on \"P SIB2\" (one account, holding a copied trade) logs \"P SIB2\" itself in again with its count kept, and leaves P out (it logged P in instead and left \"P SIB2\" out)",
                 copied && allOut && connected == "" && recovered
                 && Link("P")!.ForcedOut && Follower("P SIB2")!.Holding("NQZ6") == 1
-                && mock.LoginsOf("msib", sessionType: 2) == loginsBefore + 1);
+                && mock.LoginsOf("msib", infra: 2) == loginsBefore + 1);
             check("multi review ORD-1: Remove on it while it holds that trade is refused for that reason, as for any follower (it said it was an account of P)",
                 removeHeld.Contains("P SIB2 holds a position copied by the bridge") && roster.Saved("P SIB2") != null);
 

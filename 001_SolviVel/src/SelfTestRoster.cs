@@ -52,7 +52,7 @@ public static class SelfTestRoster
         var radioOut = new FakeRadio();
         config.Squawk.Feed = feed.Url;
         var voice = new FakeVoice();
-        var squawk = new SquawkControl(config, s => wire.SendAsync(s), voice, radioOut)
+        var squawk = new SquawkControl(config, s => wire.SendAsync(s, CancellationToken.None), voice, radioOut)
         { PollOverride = TimeSpan.FromMilliseconds(250) };
         var engine = new CopyEngine(config, () => roster.Followers, wire)
         { Roster = roster, Squawk = squawk };

@@ -1,22 +1,21 @@
 // A stand-in for NinjaTrader and its add-on (a host program that cannot run here): it serves the
 // bridge's pipe as the add-on does, sends each line typed on standard input to the bridge, and
 // prints each line the bridge sends. Usage: NinjaTraderAddOn [PIPE-NAME]  (bridge.json's pipeName).
-// Once standard input has closed, it ends when the bridge next closes the pipe.
+// Lines typed before the bridge connects wait for it. Once standard input has closed and every
+// line has gone out, it ends when the bridge next closes the pipe.
 using System.IO.Pipes;
 using System.Text;
+using System.Threading.Channels;
 
 var name = args.Length > 0 ? args[0] : "Quataro";
 var utf8 = new UTF8Encoding(false);
-StreamWriter? bridge = null;
-var typing = Task.Run(async () =>
+var typed = Channel.CreateUnbounded<string>();
+_ = Task.Run(async () =>
 {
     string? line;
     while ((line = await Console.In.ReadLineAsync()) != null)
-    {
-        // A line typed while no bridge is connected goes nowhere.
-        try { if (line.Trim().Length > 0 && bridge != null) await bridge.WriteLineAsync(line.Trim()); }
-        catch (IOException) { }
-    }
+        if (line.Trim().Length > 0) typed.Writer.TryWrite(line.Trim());
+    typed.Writer.Complete();
 });
 do
 {
@@ -24,14 +23,20 @@ do
     Console.Error.WriteLine($"add-on stand-in: waiting for the bridge on pipe '{name}'");
     await pipe.WaitForConnectionAsync();
     Console.Error.WriteLine("add-on stand-in: the bridge is connected");
-    var reader = new StreamReader(pipe, utf8, false, 4096, leaveOpen: true);
-    bridge = new StreamWriter(pipe, utf8, 4096, leaveOpen: true) { AutoFlush = true, NewLine = "\n" };
+    using var connected = new CancellationTokenSource();
+    var writer = new StreamWriter(pipe, utf8, 4096, leaveOpen: true) { AutoFlush = true, NewLine = "\n" };
+    var sending = Task.Run(async () =>
+    {
+        await foreach (var line in typed.Reader.ReadAllAsync(connected.Token)) await writer.WriteLineAsync(line);
+    });
     try
     {
+        var reader = new StreamReader(pipe, utf8, false, 4096, leaveOpen: true);
         string? line;
         while ((line = await reader.ReadLineAsync()) != null) Console.WriteLine(line);
     }
     catch (IOException) { }
-    bridge = null;
+    connected.Cancel();
+    try { await sending; } catch (Exception) { }
     Console.Error.WriteLine("add-on stand-in: the bridge closed the pipe");
-} while (!typing.IsCompleted);
+} while (!typed.Reader.Completion.IsCompleted);

@@ -118,6 +118,9 @@ public sealed class RithmicSession : IBrokerSession, IArmable
     /// <summary>True while the login stands.</summary>
     public bool LoggedIn => login.LoggedIn;
 
+    /// <summary>Logged in, this account usable and its positions read.</summary>
+    internal bool Ready => IsConnected && PositionsKnown;
+
     /// <summary>True when the login we had was forced out
     /// (<see cref="RithmicLogin.ForcedOut"/>).</summary>
     public bool ForcedOut => login.ForcedOut;
@@ -305,6 +308,9 @@ public sealed class RithmicSession : IBrokerSession, IArmable
         => RithmicLogin.RefuseForTest(loginKey, follower, plant, words, reject);
     internal static string KeyOf(string user, string system, string password)
         => RithmicLogin.KeyOf(user, system, password);
+    /// <summary>Remembers a refusal of this login (kept in the refused-logins file like any other).</summary>
+    internal static void NoteRefused(string user, string system, string password)
+        => RithmicLogin.RefuseForTest(KeyOf(user, system, password), user);
 
     /// <summary>Whether an earlier run refused this login.</summary>
     internal static bool IsRefused(string user, string system, string password)

@@ -1,0 +1,23 @@
+namespace SolviVel.Tests;
+
+/// <summary>The bridge's own self-test suites, one test each, failing with every check that failed.</summary>
+public class SelfTestSuiteTests
+{
+    static async Task Passes(Func<Action<string, bool>, Task> suite)
+    {
+        var failed = new List<string>();
+        var count = 0;
+        await suite((text, ok) =>
+        {
+            lock (failed) { count++; if (!ok) failed.Add(text); }
+        });
+        Assert.True(count > 0, "the suite ran no check");
+        Assert.True(failed.Count == 0, "failed:\n" + string.Join("\n", failed));
+    }
+
+    [Fact] public Task Licence() => Passes(SelfTestLicense.RunAsync);
+    [Fact] public Task LogFile() => Passes(SelfTestLog.RunAsync);
+    [Fact] public Task NinjaTraderFollowers() => Passes(SelfTestNinja.RunAsync);
+    [Fact] public Task CopyFixes() => Passes(SelfTestCopyFixes.RunAsync);
+    [Fact] public Task Plans() => Passes(SelfTestPlans.RunAsync);
+}
