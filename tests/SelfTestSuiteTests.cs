@@ -20,4 +20,8 @@ public class SelfTestSuiteTests
     [Fact] public Task NinjaTraderFollowers() => Passes(SelfTestNinja.RunAsync);
     [Fact] public Task CopyFixes() => Passes(SelfTestCopyFixes.RunAsync);
     [Fact] public Task Plans() => Passes(SelfTestPlans.RunAsync);
+    [Fact] public Task RithmicPlantReliability() => Passes(SelfTestReliability.RunAsync);
+    [Fact] public Task RithmicMultiReview() => Passes(SelfTestRithmicMultiReview.RunAsync);
+    [Fact] public Task Features075() => Passes(SelfTestFeatures075.RunAsync);
+    [Fact] public Task Roster() => Passes(SelfTestRoster.RunAsync);
 }

@@ -18,6 +18,10 @@ public static class SelfTest
         ("NinjaTrader", SelfTestNinja.RunAsync),
         ("copy fixes", SelfTestCopyFixes.RunAsync),
         ("plans", SelfTestPlans.RunAsync),
+        ("reliability", SelfTestReliability.RunAsync),
+        ("Rithmic multi review", SelfTestRithmicMultiReview.RunAsync),
+        ("features 0.7.5", SelfTestFeatures075.RunAsync),
+        ("roster", SelfTestRoster.RunAsync),
     };
 
     /// <summary>Runs every suite; returns how many checks failed.</summary>

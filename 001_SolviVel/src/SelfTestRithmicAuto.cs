@@ -371,7 +371,7 @@ public static class SelfTestRithmicAuto
         {
             var id = rig.Check("R-P3", "mp3", "", true);
             var p3 = p3Up && await rig.EndOf(id) == "saved" && rig.Saved("R-P3") is { Accounts: "all", AccountId: "P3A", AccountsSeen: "P3A;P3B" };
-            if (p3) p3 = await Until(() => rig.V("R-P3") is { ReadOnly: false, IsConnected: true, AccountId: "P3A" } && rig.V("") is { ReadOnly: false, IsConnected: true }, 15000);
+            if (p3) p3 = await Until(() => rig.V("R-P3") is { ReadOnly: false, IsConnected: true, AccountId: "P3A" } && rig.V("R-P3 P3B") is { ReadOnly: false, IsConnected: true }, 15000);
             check("auto B8: Check and save (New password...) of an entry with no Account id that copies to its login's only account (P3A), when the check's login finds several: P3A stays the account that copies (bridge.json now names it), the new account comes in read only", p3);
         }
         finally
