@@ -1,3 +1,5 @@
+using SolviVel.Brokers;
+
 namespace SolviVel;
 
 /// <summary>
@@ -31,6 +33,9 @@ public static class Program
         configPath = Path.GetFullPath(configPath);
         Log.FilePath = Path.Combine(Path.GetDirectoryName(configPath)!, "bridge.log");
         PipeLink.ConfigFile = configPath;
+        // Rithmic logins refused in earlier runs are not sent again (rule 9).
+        RithmicSession.RefusedFile = Path.Combine(Path.GetDirectoryName(configPath)!, "refused-logins.bin");
+        RithmicSession.LoadRefused();
         var config = BridgeConfig.Load(configPath);
         Log.Info($"Quataro bridge {Updater.RunningVersion}, settings {configPath}");
 

@@ -102,6 +102,8 @@ internal sealed class RithmicLogin : IAsyncDisposable
     private bool? rowsCarryIds;
     private bool loginSent, loginAccepted, freshRefusal;
     private string refusalWords = "", refusedKey = "";
+    /// <summary>The account that copies: the entry's Account id, or the one a login of one account logged in on.</summary>
+    private string own;
     private long flattenSeq;
 
     public RithmicLogin(FollowerConfig config, BridgeConfig bridge, Func<string> password, Mode mode, bool check, bool quiet)
@@ -113,6 +115,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
         this.check = check;
         this.quiet = quiet;
         narrowed = mode == Mode.Multi && config.RowsWithoutAccountIds;
+        own = config.AccountId.Trim();
     }
 
     public string Name => config.Name;
@@ -159,7 +162,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
 
     /// <summary>The entry's own account: the one a narrowed login keeps.</summary>
     private bool IsOwn(Acct a) => mode == Mode.Single
-        || (config.AccountId.Trim().Length > 0 && string.Equals(a.Wanted, config.AccountId.Trim(), StringComparison.Ordinal));
+        || (own.Length > 0 && (string.Equals(a.Wanted, own, StringComparison.Ordinal) || string.Equals(a.Id, own, StringComparison.Ordinal)));
 
     private Acct? ById(string id) => id.Length == 0 ? null
         : All().FirstOrDefault(a => string.Equals(a.Id.Length > 0 ? a.Id : a.Wanted, id, StringComparison.Ordinal));
@@ -290,10 +293,16 @@ internal sealed class RithmicLogin : IAsyncDisposable
                 await ReadRoutesAsync(plant, ct);
                 if (!Choose()) { await CloseAsync(); throw new InvalidOperationException(Note); }
                 foreach (var a in All().Where(Usable)) await AskOrdersAsync(plant, session, a, ct);
-                ready = true;
                 Note = "";
+                // The login counts as up once its positions are read too (or their connection failed:
+                // it is made again by itself, the orders connection standing meanwhile).
+                try { await ConnectPnlAsync(ct); }
+                catch (Exception x) when (x is not OperationCanceledException and not InvalidOperationException)
+                {
+                    Log.Warn($"{Name}: the PnL connection could not be made ({RithmicPlant.Flatten(x)}); it is tried again in a moment.");
+                }
+                ready = true;
                 if (!quiet) Log.Good($"{Name}: logged in at Rithmic ({config.SystemName}{(gw.Length > 0 ? ", " + gw : "")}); accounts: {string.Join(", ", listed)}.");
-                await ConnectPnlAsync(ct);
                 await SettleVanishedAsync(session, ct);
             }
             catch (Exception) when (orderPlant == plant && !ready) { await CloseAsync(); throw; }
@@ -355,7 +364,8 @@ internal sealed class RithmicLogin : IAsyncDisposable
         accountStop = false;
         foreach (var a in All())
         {
-            var id = a.Id.Length > 0 && now.Contains(a.Id) ? a.Id : a.Wanted;
+            // The account it logged in on stays its account, also when it was configured with none.
+            var id = a.Id.Length > 0 ? a.Id : a.Wanted;
             if (id.Length == 0 && now.Count == 1) id = now[0];
             if (id.Length == 0 && mode == Mode.Single && now.Count > 1)
                 return Stop($"Rithmic lists {now.Count} accounts on this login ({string.Join(", ", now)}) and {a.Name} names none of them: pick one in Account id and press Refresh.");
@@ -381,7 +391,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
     /// login is narrowed to its own account.</summary>
     private void Resolve(Acct a, IReadOnlyList<string> now)
     {
-        var id = a.Id.Length > 0 && now.Contains(a.Id) ? a.Id : a.Wanted.Length > 0 ? a.Wanted : now.Count == 1 ? now[0] : "";
+        var id = a.Id.Length > 0 ? a.Id : a.Wanted.Length > 0 ? a.Wanted : now.Count == 1 ? now[0] : "";
         if (narrowed && !IsOwn(a)) Park(a, RithmicAccounts.NoIdsNote);
         if (id.Length > 0 && now.Contains(id))
         {
@@ -397,7 +407,6 @@ internal sealed class RithmicLogin : IAsyncDisposable
         a.Note = "Rithmic no longer lists this account on this login: nothing is sent to it until Rithmic lists it again.";
         if (!wasListed) return;
         if (IsOwn(a)) Log.Error($"{a.Name}: Rithmic no longer lists account {id} on this login: it stays unavailable, nothing is sent to it, until Rithmic lists it again.");
-        else Log.Warn($"{a.Name}: Rithmic no longer lists account {id} on {Name}'s login: its row goes.");
     }
 
     private void Park(Acct a, string why)
@@ -462,8 +471,17 @@ internal sealed class RithmicLogin : IAsyncDisposable
         plant.Closed += OnPnlClosed;
         try
         {
-            await plant.LoginAsync(config.User, loginPassword, config.SystemName, AppName, AppVersion,
-                RequestLogin.Types.SysInfraType.PnlPlant, ct);
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            wait.CancelAfter(PnlLoginWait);
+            try
+            {
+                await plant.LoginAsync(config.User, loginPassword, config.SystemName, AppName, AppVersion,
+                    RequestLogin.Types.SysInfraType.PnlPlant, wait.Token);
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                throw new TimeoutException($"Rithmic did not answer the PnL plant's login within {PnlLoginWait.TotalSeconds:0} s");
+            }
         }
         catch (RithmicLoginRefusedException x)
         {
@@ -577,6 +595,10 @@ internal sealed class RithmicLogin : IAsyncDisposable
 
     /// <summary>Keeps the login up: logs in again after a drop, the PnL connection alone when only it
     /// went, and asks again for what Rithmic did not answer.</summary>
+    /// <summary>How long a PnL plant's login may take: a connection that takes the login and never answers
+    /// must not keep the positions unknown for long.</summary>
+    private static readonly TimeSpan PnlLoginWait = TimeSpan.FromSeconds(5);
+
     private async Task KeepUpAsync()
     {
         var ct = life.Token;
@@ -604,7 +626,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
             catch (Exception x)
             {
                 fails++;
-                next = DateTime.UtcNow.AddSeconds(Math.Min(10, fails));
+                next = DateTime.UtcNow.AddSeconds(Math.Min(3, fails));
                 if (!LoggedIn) Down(RithmicPlant.Flatten(x) + "; trying again");
                 else Log.Warn($"{Name}: {RithmicPlant.Flatten(x)}");
             }
@@ -685,7 +707,13 @@ internal sealed class RithmicLogin : IAsyncDisposable
     /// its account is logged in again at once (Rithmic had accepted it).</summary>
     public async Task<bool> BecomeMultiAsync(CancellationToken ct)
     {
-        mode = Mode.Multi;
+        lock (gate)
+        {
+            if (own.Length == 0 && accts.Count == 1) own = accts[0].Id.Length > 0 ? accts[0].Id : accts[0].Wanted;
+            // What the login of one account learned about its rows goes with it.
+            narrowed = config.RowsWithoutAccountIds;
+            mode = Mode.Multi;
+        }
         if (!accountStop) return !Refused;
         accountStop = false;
         Refused = false;
@@ -930,6 +958,8 @@ internal sealed class RithmicLogin : IAsyncDisposable
         lock (gate)
         {
             rowsCarryIds = hasId && rowsCarryIds != false;
+            // Kept on the entry: a login of several that it becomes is narrowed from the start.
+            if (!hasId) config.RowsWithoutAccountIds = true;
             if (u.IsSnapshot)
             {
                 // A snapshot's rows belong to the account whose snapshot is being read, and to no other.
@@ -1046,15 +1076,17 @@ internal sealed class RithmicLogin : IAsyncDisposable
         }
         catch { byTag.TryRemove(r.ClientTag, out _); throw; }
         var answer = ResponseNewOrder.Parser.ParseFrom(rows[^1]);
-        if (answer.RpCode.Count == 0 || answer.RpCode[0] != "0")
-        {
-            byTag.TryRemove(r.ClientTag, out _);
-            throw new InvalidOperationException($"Rithmic refused the order: \"{RithmicRefusal.Words(answer.RpCode)}\"");
-        }
         lock (o)
         {
-            o.Basket = answer.BasketId;
-            o.Id = answer.BasketId;
+            if (answer.RpCode.Count == 0 || answer.RpCode[0] != "0")
+            {
+                // Refused by Rithmic: reported as a rejected order, in Rithmic's own words, as any broker does.
+                o.Id = "rejected:" + token;
+                o.State = BrokerOrderState.Rejected;
+                o.Finished = true;
+                o.Reason = $"Rithmic refused the order: \"{RithmicRefusal.Words(answer.RpCode)}\"";
+            }
+            else o.Id = o.Basket = answer.BasketId;
         }
         orders[o.Id] = o;
         byTag.TryRemove(r.ClientTag, out _);
