@@ -96,7 +96,7 @@ public class QuataroSquawkTests
                 PipeDirection.InOut, PipeOptions.Asynchronous);
             var player = new Player(Process.Start(start)!, dir, pipe);
             await pipe.ConnectAsync(30_000);
-            while ((await player.NextAsync()).GetProperty("note").GetString() != "ready") { }
+            while ((await player.NextAsync(skipStart: false)).GetProperty("note").GetString() != "ready") { }
             return player;
         }
 
@@ -107,17 +107,18 @@ public class QuataroSquawkTests
         }
 
         /// <summary>
-        /// The next state line. The first two ("starting", "ready") can come in either order, so a late "starting"
-        /// is passed over.
+        /// The next state line. The first ones ("starting", "ready") can come in any order, so after the start a
+        /// late one is passed over.
         /// </summary>
-        public async Task<JsonElement> NextAsync()
+        public async Task<JsonElement> NextAsync(bool skipStart = true)
         {
             using var wait = new CancellationTokenSource(30_000);
             var line = await Reader.ReadLineAsync(wait.Token);
             Assert.NotNull(line);
             var state = JsonDocument.Parse(line).RootElement;
             Assert.Equal("squawk_state", state.GetProperty("type").GetString());
-            return state.GetProperty("note").GetString() == "starting" ? await NextAsync() : state;
+            var note = state.GetProperty("note").GetString();
+            return note == "starting" || skipStart && note == "ready" ? await NextAsync(skipStart) : state;
         }
 
         public async ValueTask DisposeAsync()

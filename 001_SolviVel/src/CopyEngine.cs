@@ -1152,6 +1152,7 @@ public sealed class CopyEngine
                 {
                     f.ParityWarning = "";
                     Log.Good(f.Name + ": position is back in line with the leader.");
+                    f.Post(_ => f.OnMismatch(false));
                 }
                 continue;
             }
@@ -1167,6 +1168,7 @@ public sealed class CopyEngine
             {
                 f.ParityWarning = diff;
                 Log.Error(f.Name + ": POSITION MISMATCH  " + diff);
+                f.Post(_ => f.OnMismatch(true));
             }
             // Leftovers are closed on each tick after the grace time. CloseLeftovers limits
             // repeats per contract.

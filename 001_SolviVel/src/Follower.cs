@@ -51,8 +51,8 @@ public sealed class Follower
 
     /// <summary>Circumstance the user should see; empty when fine.</summary>
     public string Warning => warning;
-    /// <summary>Why the last order could not be sent or did not fill; empty until one failed.</summary>
-    public string LastError { get; private set; } = "";
+    /// <summary>Why the last copy went wrong: the newest copy outcome when it is a failure; empty once a newer one is not.</summary>
+    public string LastError => lastCopy is { Kind: "fail" } news ? news.Text : "";
     /// <summary>
     /// A single reader runs every piece of work in order.
     /// </summary>
@@ -812,6 +812,29 @@ public sealed class Follower
         book.StepWhy = "";
     }
 
+    /// <summary>Why a market is out of step when the parity check found the account holding other than the bridge's own orders filled.</summary>
+    private const string MismatchNote = "POSITION MISMATCH: the account holds other than the bridge's own orders filled";
+
+    /// <summary>
+    /// Takes the parity check's POSITION MISMATCH: each market in step whose account position differs from the bridge's own
+    /// count goes out of step, so nothing is added there until the leader is flat; once the mismatch clears they are back in step.
+    /// </summary>
+    public Task OnMismatch(bool mismatch)
+    {
+        var actual = Broker.Positions();
+        foreach (var book in books.Values)
+        {
+            if (!mismatch) { if (!book.InStep && book.StepWhy == MismatchNote) BackInStep(book); }
+            else if (book.InStep && book.Pending == 0 && actual.GetValueOrDefault(book.Symbol) != book.Held)
+            {
+                book.InStep = false;
+                book.StepFailed = false;
+                book.StepWhy = MismatchNote;
+            }
+        }
+        return Task.CompletedTask;
+    }
+
     private async Task Send(Book book, int signed, bool exit, string timing, CancellationToken ct)
     {
         var side = signed > 0 ? Side.Buy : Side.Sell;
@@ -1097,7 +1120,6 @@ public sealed class Follower
         // A failure stays out of the log only when it is an owed exit and the retry was quiet, and
         // the text matches the last one word for word. Any new wording is logged.
         var quietRetry = owed && book.LastRetryQuiet && text == book.OwedLastText;
-        LastError = text;
         if (exit && book.Closing && !owed) // a not-ticked close that did not happen is said as what it is, not as an ordinary failed exit
         {
             text = text.TrimEnd('.') + ": the close of the copied trade (not ticked in Quataro) did NOT go through. CHECK THIS ACCOUNT";
