@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using static SolviVel.Tests.ProgramRun;
@@ -17,10 +16,7 @@ public class QuataroSquawkTests
     [Fact]
     public async Task PlayerIsStartedAndDriven()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/squawk/";
-        free.Stop();
+        var url = $"http://127.0.0.1:{FreePort()}/squawk/";
         using var http = new HttpListener();
         http.Prefixes.Add(url);
         http.Start();
