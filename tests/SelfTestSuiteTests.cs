@@ -32,6 +32,7 @@ public class SelfTestSuiteTests
     [Fact] public Task CopyFixes() => Passes(SelfTestCopyFixes.RunAsync);
     [Fact] public Task Plans() => Passes(SelfTestPlans.RunAsync);
     [Fact] public Task RithmicAccounts() => Passes(SelfTestRithmicAuto.RunAsync);
+    [Fact] public Task RithmicFollowers() => Passes(SelfTestRithmic.RunAsync);
     [Fact] public Task RithmicPlantReliability() => Passes(SelfTestReliability.RunAsync);
     [Fact] public Task RithmicMultiReview() => Passes(SelfTestRithmicMultiReview.RunAsync);
     [Fact] public Task Features075() => Passes(SelfTestFeatures075.RunAsync);

@@ -19,6 +19,7 @@ public static class SelfTest
         ("copy fixes", SelfTestCopyFixes.RunAsync),
         ("plans", SelfTestPlans.RunAsync),
         ("reliability", SelfTestReliability.RunAsync),
+        ("Rithmic followers", SelfTestRithmic.RunAsync),
         ("Rithmic accounts", SelfTestRithmicAuto.RunAsync),
         ("Rithmic multi review", SelfTestRithmicMultiReview.RunAsync),
         ("features 0.7.5", SelfTestFeatures075.RunAsync),

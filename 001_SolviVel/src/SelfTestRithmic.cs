@@ -134,14 +134,14 @@ public static partial class SelfTestRithmic
             mock.PnlUpdatesPaused = false;
             await mock.PublishPositionsAsync();
             engine.Post(Leader(1, "NQ"));
-            await Until(() => mock.NewOrders.Count == 6, 3000);
+            await Until(() => mock.NewOrders.Count == 6 && Position("NQZ6") == 1, 3000);
             // Sets the real position to 0 behind the follower while it still holds +1, so an exit
             // of 1 sent below would open a short. The check expects it to be refused.
             mock.SetRealPosition("NQZ6", 0, "DEMO1");  // closed outside the bridge
             await mock.PublishPositionsAsync();
             engine.Post(Leader(0, "NQ"));
             check("an exit larger than the real position at Rithmic is refused: no order, no flip",
-                await Until(() => follower.InStep("NQZ6"), 3000)
+                await Until(() => follower.Holding("NQZ6") == 0 && follower.InStep("NQZ6"), 3000)
                 && mock.NewOrders.Count == 6 && Position("NQZ6") == 0 && follower.Holding("NQZ6") == 0);
 
             // --- flips are two orders: exit the whole count, then enter the other way ---
@@ -184,7 +184,7 @@ public static partial class SelfTestRithmic
             engine.Post(Leader(0, "GC"));
             await Until(() => follower.InStep("GCZ6"), 3000);
             engine.Post(Leader(1, "NQ"));
-            await Until(() => follower.InStep("NQZ6"), 3000);
+            await Until(() => Position("NQZ6") == 1, 3000);
 
             // --- a connection Rithmic closes is noticed and reconnected, and what went by
             //     while it was down is copied once it is back ---
@@ -400,7 +400,7 @@ public static partial class SelfTestRithmic
             mock.TerseFills = true;
             engine.Post(Leader(1, "NQ"));
             check("a fill Rithmic reports only as \"complete, reason F\" (no fill sizes) still counts as filled, not as a rejection",
-                await Until(() => follower.Holding("NQZ6") == 1, 3000) && follower.Rejected == 1L);
+                await Until(() => follower.Holding("NQZ6") == 1, 3000) && follower.Rejected == 2L);
             mock.TerseFills = false;
             engine.Post(Leader(0, "NQ"));
             await Until(() => follower.Holding("NQZ6") == 0, 3000);

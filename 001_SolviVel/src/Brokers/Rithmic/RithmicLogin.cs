@@ -87,6 +87,8 @@ internal sealed class RithmicLogin : IAsyncDisposable
     private Task keeper = Task.CompletedTask;
     private volatile RithmicPlant? orderPlant, pnlPlant;
     private volatile bool ready, pnlReady, pnlStale, narrowed, accountStop, disposed, checking;
+    /// <summary>This login's accounts are matched to its listing: an account attached from then on is matched at once.</summary>
+    private bool chosen;
     private long orderSession, pnlSession;
     private Uri? host;
     private string gatewayName = "", loginPassword = "";
@@ -146,7 +148,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
         lock (gate)
         {
             accts.Add(a);
-            if (ready) Resolve(a, listed);
+            if (chosen) Resolve(a, listed);
         }
         return a;
     }
@@ -362,7 +364,9 @@ internal sealed class RithmicLogin : IAsyncDisposable
     {
         var now = listed;
         accountStop = false;
-        foreach (var a in All())
+        Acct[] all;
+        lock (gate) { chosen = true; all = accts.ToArray(); }
+        foreach (var a in all)
         {
             // The account it logged in on stays its account, also when it was configured with none.
             var id = a.Id.Length > 0 ? a.Id : a.Wanted;
@@ -679,6 +683,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
     {
         if (plant != orderPlant) return;
         ready = false;
+        lock (gate) chosen = false;
         if (!ForcedOut && !disposed) Down(why + "; logging in again");
         var pnl = pnlPlant;
         if (ForcedOut && pnl != null) _ = pnl.DisposeAsync().AsTask();
@@ -1228,6 +1233,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
     private async Task CloseAsync()
     {
         ready = false;
+        lock (gate) chosen = false;
         pnlReady = false;
         var order = orderPlant;
         var pnl = pnlPlant;
