@@ -66,10 +66,5 @@ public sealed class BridgeConfig
 
     /// <summary>Writes this configuration to path as Load reads it, through a file beside it, so a reader
     /// never finds it half written.</summary>
-    public void Save(string path)
-    {
-        var temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
-        File.Move(temp, path, true);
-    }
+    public void Save(string path) => Updater.WriteAtomic(path, JsonSerializer.Serialize(this, Json));
 }

@@ -43,10 +43,10 @@ public sealed partial class ConnectionCheck
             var saved = roster.Saved(f.Name);
             var stored = Secrets.Get(f.Name);
             var storedRefused = stored.Length > 0 && RithmicSession.IsRefused(f.User, f.SystemName, stored);
-            var reused = saved != null && SameLogin(saved, f) && stored.Length > 0 && !storedRefused;
+            var reused = saved != null && FollowerRoster.SameLogin(saved, f) && stored.Length > 0 && !storedRefused;
             // Another entry of the same login whose stored password Rithmic has not refused.
             var sharer = roster.Configs.FirstOrDefault(c => !c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase)
-                && SameLogin(c, f) && Secrets.Has(c.Name) && !RithmicSession.IsRefused(c.User, c.SystemName, Secrets.Get(c.Name)));
+                && FollowerRoster.SameLogin(c, f) && Secrets.Has(c.Name) && !RithmicSession.IsRefused(c.User, c.SystemName, Secrets.Get(c.Name)));
             var running = roster.RunningLogin(f.Name);
             // A login narrowed to one account (rows without account ids) cannot show the others,
             // so only a login of the check's own sees every account again.
@@ -157,7 +157,7 @@ public sealed partial class ConnectionCheck
 
             // ----- the accounts -----
             var automatic = !formBox;
-            var shared = roster.Configs.Any(c => !c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase) && SameLogin(c, f));
+            var shared = roster.Configs.Any(c => !c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase) && FollowerRoster.SameLogin(c, f));
             // With no Account id given, the account this entry copies to now stays its account.
             if (automatic && f.AccountId.Length == 0
                 && roster.Followers.FirstOrDefault(x => x.Name == f.Name)?.Broker is RithmicSession live
@@ -239,10 +239,4 @@ public sealed partial class ConnectionCheck
         gateHolder = "";
         LoginGate.Release();
     }
-
-    /// <summary>Both are Rithmic entries of the same User ID on the same system.</summary>
-    private static bool SameLogin(FollowerConfig a, FollowerConfig b) =>
-        a.Broker.Equals("rithmic", StringComparison.OrdinalIgnoreCase)
-        && a.User.Trim().Equals(b.User.Trim(), StringComparison.OrdinalIgnoreCase)
-        && a.SystemName.Trim().Equals(b.SystemName.Trim(), StringComparison.OrdinalIgnoreCase);
 }

@@ -742,7 +742,8 @@ public sealed class FollowerRoster
 
     private static bool Is(FollowerConfig f, string broker) => Same(f.Broker.Trim(), broker);
 
-    private static bool SameLogin(FollowerConfig a, FollowerConfig b) =>
+    /// <summary>Both are Rithmic entries of the same User ID on the same system.</summary>
+    internal static bool SameLogin(FollowerConfig a, FollowerConfig b) =>
         Is(a, "rithmic") && Is(b, "rithmic") && Same(a.User.Trim(), b.User.Trim()) && Same(a.SystemName.Trim(), b.SystemName.Trim());
 
     private static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

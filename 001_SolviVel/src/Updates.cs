@@ -403,7 +403,7 @@ public sealed class Updater
     }
 
     /// <summary>Write text next to the file and move it over at once - never a half-written pointer.</summary>
-    private static void WriteAtomic(string file, string text)
+    internal static void WriteAtomic(string file, string text)
     {
         string tmp = file + ".tmp";
         File.WriteAllText(tmp, text);

@@ -401,17 +401,20 @@ internal sealed class RithmicLogin : IAsyncDisposable
         {
             a.Id = id;
             (a.FcmId, a.IbId) = firms.TryGetValue(id, out var f) ? f : ("", "");
-            if (!a.Listed && a.Note.StartsWith("Rithmic no longer lists", StringComparison.Ordinal)) a.Note = "";
+            if (!a.Listed && a.Note == NotListedNote) a.Note = "";
             a.Listed = true;
             return;
         }
         var wasListed = a.Listed || a.Id.Length == 0;
         a.Listed = false;
         if (a.Parked) return;
-        a.Note = "Rithmic no longer lists this account on this login: nothing is sent to it until Rithmic lists it again.";
+        a.Note = NotListedNote;
         if (!wasListed) return;
         if (IsOwn(a)) Log.Error($"{a.Name}: Rithmic no longer lists account {id} on this login: it stays unavailable, nothing is sent to it, until Rithmic lists it again.");
     }
+
+    /// <summary>An account's note while Rithmic does not list it (RithmicSession reads it by its start).</summary>
+    private const string NotListedNote = "Rithmic no longer lists this account on this login: nothing is sent to it until Rithmic lists it again.";
 
     private void Park(Acct a, string why)
     {
@@ -926,7 +929,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
             if (a != null)
             {
                 a.Listed = false;
-                if (!a.Parked) a.Note = "Rithmic no longer lists this account on this login: nothing is sent to it until Rithmic lists it again.";
+                if (!a.Parked) a.Note = NotListedNote;
                 a.PositionsKnown = false;
             }
             if (own) Log.Error($"{a!.Name}: {said}: Rithmic no longer lists account {id} on this login. It stays this connection's account that copies: unavailable, nothing sent to it, until Rithmic gives it back.");
