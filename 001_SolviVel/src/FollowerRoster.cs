@@ -561,8 +561,11 @@ public sealed class FollowerRoster
         if (Saved(unit.Entry.Name) is not { } entry || (unit.Login?.ListedAccounts ?? session?.ListedAccounts) is not { } shown)
             return false;
         var listed = RithmicAccounts.Fit(shown).Accounts;
+        // A login of one account still under way has not read its positions: whether its rows carry account
+        // ids (what a login of several is narrowed by) is known once it is up, or it stopped on its account.
         if (!RithmicAccounts.IsMulti(entry))
-            return session != null && listed.Count > 0 && await OneAccountListsAsync(unit, entry, session, listed);
+            return session is { LoggedIn: true } or { Login.Refused: true } && listed.Count > 0
+                   && await OneAccountListsAsync(unit, entry, session, listed);
 
         var changed = entry.Clone();
         if (listed.Count > 0 && RithmicAccounts.Join(listed) != entry.AccountsSeen)

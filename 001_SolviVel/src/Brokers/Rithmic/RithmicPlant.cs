@@ -113,6 +113,14 @@ sealed class RithmicPlant : IAsyncDisposable
         return new IOException($"The {Kind} plant connection is closed: {deadReason}.");
     }
 
+    /// <summary>A waiter registered after the connection dropped is failed by nobody: the request fails now
+    /// instead of waiting out its time for an answer that cannot come. Read with a full fence: the waiter
+    /// is registered before the look, as the receive loop marks the drop before it fails the waiters.</summary>
+    private void Dropped()
+    {
+        if (Interlocked.CompareExchange(ref closedRaised, 0, 0) != 0) throw new IOException($"The {Kind} plant connection dropped.");
+    }
+
     /// <summary>Returns the messages answering this token, up to and including the one carrying an RpCode.</summary>
     public async Task<List<byte[]>> RequestAsync(string token, IMessage message, TimeSpan timeout, CancellationToken ct)
     {
@@ -120,6 +128,7 @@ sealed class RithmicPlant : IAsyncDisposable
         pending[token] = waiter;
         try
         {
+            Dropped();
             await SendAsync(message, ct);
             return await waiter.Done.Task.WaitAsync(timeout, ct);
         }
@@ -138,6 +147,7 @@ sealed class RithmicPlant : IAsyncDisposable
         collectors[responseTemplateId] = collector;
         try
         {
+            Dropped();
             await SendAsync(message, ct);
             return await collector.Done.Task.WaitAsync(timeout, ct);
         }
@@ -244,9 +254,11 @@ sealed class RithmicPlant : IAsyncDisposable
         {
             loggedIn = false;
             if (deadReason.Length > 0) reason = deadReason;    // say WHY a request gets nothing
+            // Marked before the waiters fail, so a request made from here on fails at once (Dropped).
+            var first = Interlocked.Exchange(ref closedRaised, 1) == 0;
             foreach (var kv in pending) kv.Value.Done.TrySetException(new IOException($"The {Kind} plant connection dropped."));
             foreach (var kv in collectors) kv.Value.Done.TrySetException(new IOException($"The {Kind} plant connection dropped."));
-            if (Interlocked.Exchange(ref closedRaised, 1) == 0) Closed?.Invoke(this, reason);
+            if (first) Closed?.Invoke(this, reason);
         }
     }
 
