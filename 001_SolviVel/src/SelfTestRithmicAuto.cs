@@ -297,13 +297,13 @@ public static class SelfTestRithmicAuto
               bought && sold && toOn.Count >= 2 && toOn.All(o => o.AccountId == "ON1") && mock.RealPosition("NQZ6", "ON2") == 2 && mock.RealPosition("NQZ6", "ON3") == 0);
 
         // two entries sharing one login stay as they are
-        var both = await Until(() => rig.V("R-T1") is { IsConnected: true } && rig.V("R-T2") is { IsConnected: true }
-                                     && logged.Any(l => l.Contains("R-T1: Rithmic lists 2 accounts on this login") && l.Contains("several connections use this login")), 15000);
+        static bool SaidShared(string l) => l.Contains("R-T1: Rithmic lists 2 accounts on this login") && l.Contains("several connections use this login");
+        var both = await Until(() => rig.V("R-T1") is { IsConnected: true } && rig.V("R-T2") is { IsConnected: true } && logged.Any(SaidShared), 15000);
         await Task.Delay(500);
         check("auto B3: two entries of one account each on one login (R-T1 on TW1, R-T2 on TW2): nothing changes for them (each its own account, bridge.json as it was, no rows brought in), said once each",
               both && rig.Saved("R-T1") is { Accounts: null, AccountId: "TW1" } && rig.Saved("R-T2") is { Accounts: null, AccountId: "TW2" }
               && rig.F("R-T1 TW2") == null && rig.F("R-T2 TW1") == null
-              && logged.Count(l => l.Contains("R-T1: Rithmic lists 2 accounts on this login") && l.Contains("several connections use this login")) == 1);
+              && logged.Count(SaidShared) == 1);
 
         // an entry with no Account id on its login's only account keeps that account when Rithmic adds another
         var pinUp = await Until(() => rig.V("R-PIN") is { IsConnected: true, PositionsKnown: true }, 15000);

@@ -116,7 +116,7 @@ sealed class RithmicPlant : IAsyncDisposable
     /// <summary>A waiter registered after the connection dropped is failed by nobody: the request fails now
     /// instead of waiting out its time for an answer that cannot come. Read with a full fence: the waiter
     /// is registered before the look, as the receive loop marks the drop before it fails the waiters.</summary>
-    private void Dropped()
+    private void ThrowIfDropped()
     {
         if (Interlocked.CompareExchange(ref closedRaised, 0, 0) != 0) throw new IOException($"The {Kind} plant connection dropped.");
     }
@@ -128,7 +128,7 @@ sealed class RithmicPlant : IAsyncDisposable
         pending[token] = waiter;
         try
         {
-            Dropped();
+            ThrowIfDropped();
             await SendAsync(message, ct);
             return await waiter.Done.Task.WaitAsync(timeout, ct);
         }
@@ -147,7 +147,7 @@ sealed class RithmicPlant : IAsyncDisposable
         collectors[responseTemplateId] = collector;
         try
         {
-            Dropped();
+            ThrowIfDropped();
             await SendAsync(message, ct);
             return await collector.Done.Task.WaitAsync(timeout, ct);
         }
@@ -254,7 +254,7 @@ sealed class RithmicPlant : IAsyncDisposable
         {
             loggedIn = false;
             if (deadReason.Length > 0) reason = deadReason;    // say WHY a request gets nothing
-            // Marked before the waiters fail, so a request made from here on fails at once (Dropped).
+            // Marked before the waiters fail, so a request made from here on fails at once (ThrowIfDropped).
             var first = Interlocked.Exchange(ref closedRaised, 1) == 0;
             foreach (var kv in pending) kv.Value.Done.TrySetException(new IOException($"The {Kind} plant connection dropped."));
             foreach (var kv in collectors) kv.Value.Done.TrySetException(new IOException($"The {Kind} plant connection dropped."));
