@@ -676,6 +676,8 @@ public static class SelfTestCopyFixes
         private readonly object gate = new();
         private readonly Dictionary<string, OrderRequest> open = new();
         private readonly Dictionary<string, int> account = new();
+        /// <summary>How much of each order has filled so far, so a later Fill moves the account by the rest only.</summary>
+        private readonly Dictionary<string, int> filledSoFar = new();
         private volatile bool armed = true;
         private int next;
         public int Flattens;
@@ -725,7 +727,7 @@ public static class SelfTestCopyFixes
         public void Fill(string id, double price, int qty = -1, bool moveAccount = true)
         {
             OrderRequest r;
-            int filled;
+            int filled, before;
             BrokerOrderState state;
             lock (gate)
             {
@@ -737,11 +739,14 @@ public static class SelfTestCopyFixes
                 // whole rest, or more, closes it. An order of 2 filled with qty 1 stays open; Fill
                 // with no qty then reports 2 filled and removes it.
                 if (qty < 0 || qty >= r.Qty) open.Remove(id);
+                // The filled figure is what the order reports as filled so far, capped at its size;
+                // with qty absent it is the whole order.
+                filled = qty < 0 ? r.Qty : Math.Min(qty, r.Qty);
+                before = filledSoFar.GetValueOrDefault(id);
+                filledSoFar[id] = filled;
             }
-            // The filled figure is what the order reports as filled so far, capped at its size;
-            // with qty absent it is the whole order.
-            filled = qty < 0 ? r.Qty : Math.Min(qty, r.Qty);
-            if (moveAccount) Move(r.Symbol, r.Side == Side.Buy ? filled : -filled);
+            // The account moves by what filled since the last Fill: 1 then 1 more for an order of 2.
+            if (moveAccount) Move(r.Symbol, r.Side == Side.Buy ? filled - before : before - filled);
             state = filled >= r.Qty ? BrokerOrderState.Filled : BrokerOrderState.PartFilled;
             // The event is raised after gate is released, so a handler that calls back into this
             // broker (Positions, PlaceAsync) does not run under the lock.

@@ -511,11 +511,11 @@ public static partial class SelfTestRithmic
                         await SendAsync(c, resp);
                         break;
                     }
+                    // Closed before the answer and the notifications, so a second cancel arriving
+                    // meanwhile, on this connection or another, gets "order not found".
+                    o.Open = false;
                     resp.RpCode.Add("0");
                     await SendAsync(c, resp);
-                    // Closed before the notifications, so a second cancel arriving meanwhile gets
-                    // "order not found".
-                    o.Open = false;
                     await BroadcastAsync(Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.CancelRcvdFromClnt, "Cancel received from client"));
                     await BroadcastAsync(Exchange(o, Renlarex.ExchangeOrderNotification.Types.NotifyType.Cancel));
                     var term = Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.Complete, "complete");

@@ -64,7 +64,7 @@ public static partial class SelfTestRithmic
 
             // and a Follower runs against Rithmic Paper Trading, found through the same directory
             Environment.SetEnvironmentVariable(Secrets.EnvName("R-prod"), "mockpass");
-            var prod = new Brokers.RithmicSession(
+            await using var prod = new Brokers.RithmicSession(
                 new FollowerConfig { Name = "R-prod", Broker = "rithmic", SystemName = "Rithmic Paper Trading", Gateway = "Chicago Area", User = "mockuser" },
                 new BridgeConfig { RithmicEntryUri = directory.Uri },
                 null);
@@ -73,7 +73,6 @@ public static partial class SelfTestRithmic
             // only.
             check("...and a follower on Rithmic Paper Trading logs in there (at Chicago Area, never at the entry point)",
                 await Until(() => prod.Ready, 15000) && production.LoginAttempts > 0 && directory.LoginAttempts == 0);
-            await prod.DisposeAsync();
         }
         catch (Exception crash) { check("Rithmic production directory self-test crashed: " + crash.Message, false); }
         finally { RithmicDirectory.Forget(); }

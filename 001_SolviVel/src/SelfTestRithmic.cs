@@ -297,8 +297,8 @@ public static partial class SelfTestRithmic
                   BrokerOrderType.Limit, 1, 19000, 0, "GTC", "", "", Exit: false), cts.Token);
             await session.ModifyAsync(basket, 1, 19010, 0, cts.Token);
             check("a resting order can be moved, naming the right order and price",
-                mock.Modifies.Count == 1 && mock.Modifies[0].BasketId == basket && mock.Modifies[0].Price == 19010
-                && await Until(() => mock.Modifies.Any(modify => modify.BasketId == basket), 3000));
+                await Until(() => { lock (mock.Modifies) return mock.Modifies.Any(modify => modify.BasketId == basket); }, 3000)
+                && mock.Modifies.Count == 1 && mock.Modifies[0].BasketId == basket && mock.Modifies[0].Price == 19010);
             await session.CancelAsync(basket, cts.Token);
             check("...and cancelled",
                 await Until(() => { lock (mock.Cancels) return mock.Cancels.Any(c => c.BasketId == basket); }, 3000));
@@ -421,8 +421,8 @@ public static partial class SelfTestRithmic
                 refusedExit.Contains("already on its way out"));
             await session.CancelAsync(resting, cts.Token);
             int cancelsNow;
-            lock (mock.Cancels) cancelsNow = mock.Cancels.Count;
             await Until(() => { lock (mock.Cancels) return mock.Cancels.Any(c => c.BasketId == resting); }, 3000);
+            lock (mock.Cancels) cancelsNow = mock.Cancels.Count;
             // The order is already cancelled at this point, so the cancel count taken above must
             // not grow.
             await session.CancelAsync(resting, cts.Token);

@@ -308,6 +308,17 @@ public static class SelfTestRoster
                     && squawk.LastState.Contains("\"playing\":true")));
             engine.Post(new LeaderMessage { Type = "squawk", Play = false });
             await Until(() => squawk.LastState.Contains("\"playing\":false"));
+
+            // the page playing, then the headlines chosen: their PLAY stops the page, so one engine sounds
+            engine.Post(new LeaderMessage { Type = "squawk", Play = true });
+            await Until(() => squawk.LastState.Contains("\"playing\":true"));
+            int stopsBefore = heard.Count(l => l.Contains("\"cmd\":\"stop\""));
+            config.Squawk.Source = "headlines";
+            engine.Post(new LeaderMessage { Type = "squawk", Play = true });
+            check("PLAY on another source stops the page window first, and the headlines play",
+                await Until(() => heard.Count(l => l.Contains("\"cmd\":\"stop\"")) > stopsBefore && squawk.Headlines.Playing));
+            engine.Post(new LeaderMessage { Type = "squawk", Play = false });
+            await Until(() => squawk.LastState.Contains("\"playing\":false"));
         }
         catch (Exception ex)
         {

@@ -76,6 +76,8 @@ public sealed class SquawkControl
     /// </summary>
     public async Task PlayAsync(bool play)
     {
+        // A page window left playing is stopped too; it never starts the player.
+        if (!UsesPage) await SendAsync(Json(("cmd", "stop")), startPlayer: false);
         if (UsesRadio)
         {
             if (headlines.Playing) await headlines.StopAsync();
@@ -197,7 +199,7 @@ public sealed class SquawkControl
         try
         {
             Process.Start(new ProcessStartInfo(helper) { UseShellExecute = false,
-                WorkingDirectory = Path.GetDirectoryName(helper) });
+                WorkingDirectory = Path.GetDirectoryName(helper) })?.Dispose();
         }
         catch (Exception ex) { return "the squawk player could not start: " + ex.Message; }
 

@@ -155,6 +155,8 @@ public sealed class PlayerForm : Form
             };
             view.NavigationCompleted += (_, a) =>
             {
+                // A load cut short by a newer one ends as cancelled; the newer load reports for both.
+                if (a.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 // Clearing loading stops a pending WatchLoadAsync from reporting a timeout for a
                 // load that has finished.
                 loading = false;
@@ -367,7 +369,9 @@ public sealed class PlayerForm : Form
             case "play":
                 if (!ready)
                 {
-                    note = "the embedded browser is not working: " + note;
+                    // Said once, however often PLAY is pressed.
+                    const string notWorking = "the embedded browser is not working: ";
+                    if (!note.StartsWith(notWorking, StringComparison.Ordinal)) note = notWorking + note;
                     break;
                 }
                 // When there is no usable URL, the page stays muted and playing keeps its previous
@@ -634,7 +638,9 @@ public static class SquawkPages
     {
         try
         {
-            var lines = Read(file);
+            // Read here, not through Read: a record that cannot be read now must not be replaced
+            // by this one line, so the failure is returned instead.
+            var lines = File.Exists(file) ? File.ReadAllLines(file, Encoding.UTF8) : [];
             // An unchanged page causes no write.
             if (string.Equals(Remembered(lines, configured), page, StringComparison.Ordinal))
                 return "";

@@ -7,4 +7,5 @@ public enum CoreWebView2WebErrorStatus
     Unknown,
     HostNameNotResolved,
     CannotConnect,
+    OperationCanceled,
 }
