@@ -56,7 +56,7 @@ public static class SelfTestReliability
                 plant.Closed += (_, why) => closedWith = why;
 
                 // A heartbeat padded to a megabyte, so a few sends fill what the connection can buffer.
-                var heldSend = new Renlarex.RequestHeartbeat { TemplateId = 18 };
+                var heldSend = new Rti.RequestHeartbeat { TemplateId = 18 };
                 heldSend.UserMsg.Add(new string('x', 1024 * 1024));
                 var clock = Stopwatch.StartNew();
                 Exception? failed = null;

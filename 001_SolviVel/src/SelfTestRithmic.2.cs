@@ -404,8 +404,8 @@ namespace SolviVel
 			}
 		}
 
-		internal static bool IsBuy(Renlarex.RequestNewOrder o, int qty) => o.TransactionType == Renlarex.RequestNewOrder.Types.TransactionType.Buy && o.Quantity == qty;
-		internal static bool IsSell(Renlarex.RequestNewOrder o, int qty) => o.TransactionType == Renlarex.RequestNewOrder.Types.TransactionType.Sell && o.Quantity == qty;
+		internal static bool IsBuy(Rti.RequestNewOrder o, int qty) => o.TransactionType == Rti.RequestNewOrder.Types.TransactionType.Buy && o.Quantity == qty;
+		internal static bool IsSell(Rti.RequestNewOrder o, int qty) => o.TransactionType == Rti.RequestNewOrder.Types.TransactionType.Sell && o.Quantity == qty;
 
 		// A local time's UTC ticks, as a refusal keeps them.
 		internal static long Ticks(DateTime local) => local.ToUniversalTime().Ticks;

@@ -6,7 +6,7 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
-using Renlarex;
+using Rti;
 
 namespace SolviVel;
 
@@ -31,7 +31,7 @@ public static partial class SelfTestRithmic
                 case 16: // RequestRithmicSystemInfo -> RithmicSystemInfo
                 {
                     Interlocked.Increment(ref SystemQuestions);
-                    var r = new Renlarex.ResponseRithmicSystemInfo
+                    var r = new Rti.ResponseRithmicSystemInfo
                     {
                         TemplateId = 17
                     };
@@ -52,8 +52,8 @@ public static partial class SelfTestRithmic
                     Interlocked.Increment(ref GatewayQuestions);
                     // The envelope gives only the template id and user message, so the bytes are
                     // parsed again as the full request.
-                    var asked = Renlarex.RequestRithmicSystemGatewayInfo.Parser.ParseFrom(bytes).SystemName;
-                    var r = new Renlarex.ResponseRithmicSystemGatewayInfo
+                    var asked = Rti.RequestRithmicSystemGatewayInfo.Parser.ParseFrom(bytes).SystemName;
+                    var r = new Rti.ResponseRithmicSystemGatewayInfo
                     {
                         TemplateId = 21
                     };
@@ -69,11 +69,11 @@ public static partial class SelfTestRithmic
                 }
                 case 10: // RequestLogin -> ResponseLogin  (a site's login plant)
                 {
-                    var m = Renlarex.RequestLogin.Parser.ParseFrom(bytes);
+                    var m = Rti.RequestLogin.Parser.ParseFrom(bytes);
                     // A PnL plant may answer its login late, or drop the connection.
-                    if (PnlLoginDelayMs > 0 && m.InfraType == Renlarex.RequestLogin.Types.SysInfraType.PnlPlant)
+                    if (PnlLoginDelayMs > 0 && m.InfraType == Rti.RequestLogin.Types.SysInfraType.PnlPlant)
                         await Task.Delay(PnlLoginDelayMs);
-                    if (PnlDown && m.InfraType == Renlarex.RequestLogin.Types.SysInfraType.PnlPlant)
+                    if (PnlDown && m.InfraType == Rti.RequestLogin.Types.SysInfraType.PnlPlant)
                     {
                         try { c.Ws.Abort(); }
                         catch { }
@@ -83,13 +83,13 @@ public static partial class SelfTestRithmic
                     // the tallies too.
                     Interlocked.Increment(ref LoginAttempts);
                     AttemptsByUser.AddOrUpdate(m.User, 1, (_, n) => n + 1);
-                    if (m.InfraType == Renlarex.RequestLogin.Types.SysInfraType.OrderPlant)
+                    if (m.InfraType == Rti.RequestLogin.Types.SysInfraType.OrderPlant)
                         OrderLoginsTried.Enqueue((m.User, m.SystemName));
                     // A rejected user gets a Reject message carrying the configured codes, not a
                     // ResponseLogin.
                     if (RejectUsers.TryGetValue(m.User, out var rejectCodes))
                     {
-                        var reject = new Renlarex.Reject
+                        var reject = new Rti.Reject
                         {
                             TemplateId = 75
                         };
@@ -98,7 +98,7 @@ public static partial class SelfTestRithmic
                         await SendAsync(c, reject);
                         break;
                     }
-                    var res = new Renlarex.ResponseLogin
+                    var res = new Rti.ResponseLogin
                     {
                         TemplateId = 11
                     };
@@ -195,14 +195,14 @@ public static partial class SelfTestRithmic
                 case 18: // RequestHeartbeat -> Response, as a live plant does when asked
                 {
                     // The heartbeat reply carries no user message back.
-                    var r = new Renlarex.ResponseHeartbeat { TemplateId = 19 };
+                    var r = new Rti.ResponseHeartbeat { TemplateId = 19 };
                     r.RpCode.Add("0");
                     await SendAsync(c, r);
                     break;
                 }
                 case 300: // RequestLoginInfo -> session caps
                 {
-                    var r = new Renlarex.ResponseLoginInfo
+                    var r = new Rti.ResponseLoginInfo
                     {
                         TemplateId = 301,
                         OpMaxSessionCount = 2
@@ -221,7 +221,7 @@ public static partial class SelfTestRithmic
                         var (fcm, ib) = AccountFirm.TryGetValue(id, out var f) ? f : ("F", "I");
                         // The per-account messages carry no codes or user message; only the
                         // terminating one does.
-                        await SendAsync(c, new Renlarex.ResponseAccountList
+                        await SendAsync(c, new Rti.ResponseAccountList
                         {
                             TemplateId = 303,
                             AccountId = id,
@@ -231,7 +231,7 @@ public static partial class SelfTestRithmic
                         });
                     }
                     // The terminating one names no account and carries the codes.
-                    var end = new Renlarex.ResponseAccountList { TemplateId = 303 };
+                    var end = new Rti.ResponseAccountList { TemplateId = 303 };
                     end.UserMsg.Add(echo);
                     end.RpCode.Add("0");
                     await SendAsync(c, end);
@@ -244,7 +244,7 @@ public static partial class SelfTestRithmic
                         // FirmRoutes keys are "fcm|ib". Every caller gets every firm's routes.
                         var firm = key.Split('|');
                         foreach (var (exch, route) in routes)
-                            await SendAsync(c, new Renlarex.ResponseTradeRoutes
+                            await SendAsync(c, new Rti.ResponseTradeRoutes
                             {
                                 TemplateId = 311,
                                 FcmId = firm[0],
@@ -255,7 +255,7 @@ public static partial class SelfTestRithmic
                                 IsDefault = true
                             });
                     }
-                    var end = new Renlarex.ResponseTradeRoutes { TemplateId = 311 };
+                    var end = new Rti.ResponseTradeRoutes { TemplateId = 311 };
                     end.UserMsg.Add(echo);
                     end.RpCode.Add("0");
                     await SendAsync(c, end);
@@ -263,7 +263,7 @@ public static partial class SelfTestRithmic
                 }
                 case 308: // RequestSubscribeForOrderUpdates
                 {
-                    var req = Renlarex.RequestSubscribeForOrderUpdates.Parser.ParseFrom(bytes);
+                    var req = Rti.RequestSubscribeForOrderUpdates.Parser.ParseFrom(bytes);
                     var account = AccountOf(req.HasAccountId ? req.AccountId : "",
                         req.HasFcmId && req.HasIbId);
                     // Counted before the silent and reject checks, so every request shows up in
@@ -272,7 +272,7 @@ public static partial class SelfTestRithmic
                     // A silent account gets no reply and no subscription.
                     if (!SilentOrderUpdatesFor.ContainsKey(account))
                     {
-                        var r = new Renlarex.ResponseSubscribeForOrderUpdates { TemplateId = 309 };
+                        var r = new Rti.ResponseSubscribeForOrderUpdates { TemplateId = 309 };
                         r.UserMsg.Add(echo);
                         if (RejectSubscriptionFor.ContainsKey(account))
                         {
@@ -291,17 +291,17 @@ public static partial class SelfTestRithmic
                             await SendAsync(c, r);
                             // The account's working orders are sent again on every subscribe.
                             foreach (var o in orders.Values.Where(x => x.Open && (account == "*" || x.Account == account)))
-                                await SendAsync(c, Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.Open, "open", true));
+                                await SendAsync(c, Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.Open, "open", true));
                         }
                     }
                     break;
                 }
                 case 320: // RequestShowOrders -> the account's working orders, once
                 {
-                    var req = Renlarex.RequestShowOrders.Parser.ParseFrom(bytes);
+                    var req = Rti.RequestShowOrders.Parser.ParseFrom(bytes);
                     var account = AccountOf(req.HasAccountId ? req.AccountId : "",
                         req.HasFcmId && req.HasIbId);
-                    var r = new Renlarex.ResponseShowOrders { TemplateId = 321 };
+                    var r = new Rti.ResponseShowOrders { TemplateId = 321 };
                     r.UserMsg.Add(echo);
                     // A disabled account takes precedence over "no data".
                     if (RejectSubscriptionFor.ContainsKey(account))
@@ -321,14 +321,14 @@ public static partial class SelfTestRithmic
                 }
                 case 400: // RequestPnLPositionUpdates
                 {
-                    var req = Renlarex.RequestPnLPositionUpdates.Parser.ParseFrom(bytes);
+                    var req = Rti.RequestPnLPositionUpdates.Parser.ParseFrom(bytes);
                     var account = AccountOf(req.HasAccountId ? req.AccountId : "",
                         req.HasFcmId && req.HasIbId);
                     // Counted whether the request is then answered, rejected or ignored.
                     PnlSubscriptions.AddOrUpdate(account, 1, (_, n) => n + 1);
                     if (!SilentPnlUpdatesFor.ContainsKey(account))
                     {
-                        var r = new Renlarex.ResponsePnLPositionUpdates { TemplateId = 401 };
+                        var r = new Rti.ResponsePnLPositionUpdates { TemplateId = 401 };
                         r.UserMsg.Add(echo);
                         if (RejectSubscriptionFor.ContainsKey(account))
                         {
@@ -351,12 +351,12 @@ public static partial class SelfTestRithmic
                 case 402: // RequestPnLPositionSnapshot -> the requested account's rows, once
                 {
                     Interlocked.Increment(ref PnlSnapshots);
-                    var snap = Renlarex.RequestPnLPositionSnapshot.Parser.ParseFrom(bytes);
+                    var snap = Rti.RequestPnLPositionSnapshot.Parser.ParseFrom(bytes);
                     var account = AccountOf(snap.HasAccountId ? snap.AccountId : "",
                         snap.HasFcmId && snap.HasIbId);
                     // Recorded before the failure checks, so failed snapshots are listed too.
                     lock (SnapshotAccounts) SnapshotAccounts.Add(account);
-                    var reply = new Renlarex.ResponsePnLPositionSnapshot { TemplateId = 403 };
+                    var reply = new Rti.ResponsePnLPositionSnapshot { TemplateId = 403 };
                     reply.UserMsg.Add(echo);
                     // A nameless request has no real account for the row, so the row is sent for
                     // DEMO1.
@@ -399,13 +399,13 @@ public static partial class SelfTestRithmic
                 }
                 case 312: // RequestNewOrder
                 {
-                    var m = Renlarex.RequestNewOrder.Parser.ParseFrom(bytes);
+                    var m = Rti.RequestNewOrder.Parser.ParseFrom(bytes);
                     // Recorded before any check, so ignored and refused orders still show up in
                     // NewOrders.
                     lock (NewOrders) NewOrders.Add(m);
                     // An ignored order gets nothing: no reply, no stored order, no notifications.
                     if (IgnoreOrders > 0) { IgnoreOrders--; break; }
-                    var resp = new Renlarex.ResponseNewOrder { TemplateId = 313 };
+                    var resp = new Rti.ResponseNewOrder { TemplateId = 313 };
                     resp.UserMsg.Add(echo);
                     // A request that doesn't name the account and its firm is refused and counted.
                     if (m.AccountId is not { Length: > 0 } || !m.HasFcmId || !m.HasIbId)
@@ -445,30 +445,30 @@ public static partial class SelfTestRithmic
                     if (SwallowReplies > 0) SwallowReplies--;
                     else await SendAsync(c, resp);
                     // The server's receipt of the order, then the market's reply to it.
-                    await BroadcastAsync(Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.OrderRcvdFromClnt, "Order received from client"));
+                    await BroadcastAsync(Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.OrderRcvdFromClnt, "Order received from client"));
 
                     if (m.Symbol.StartsWith("MNQ"))
                     {
                         // An exchange reject: no fill, the order completes as rejected.
                         o.Open = false;
-                        await BroadcastAsync(Exchange(o, Renlarex.ExchangeOrderNotification.Types.NotifyType.Reject,
+                        await BroadcastAsync(Exchange(o, Rti.ExchangeOrderNotification.Types.NotifyType.Reject,
                             n => n.Text = "Instrument not permitted"));
-                        var term = Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.Complete, "complete");
+                        var term = Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.Complete, "complete");
                         term.CompletionReason = "R";
                         await BroadcastAsync(term);
                         break;
                     }
-                    await BroadcastAsync(Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.Open, "open"));
+                    await BroadcastAsync(Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.Open, "open"));
                     // The mock fills market orders immediately, at the mock's reference price.
-                    if (m.PriceType == Renlarex.RequestNewOrder.Types.PriceType.Market)
+                    if (m.PriceType == Rti.RequestNewOrder.Types.PriceType.Market)
                         await FillAsync(o.Basket, 20000d);
                     break;
                 }
                 case 314: // RequestModifyOrder
                 {
-                    var m = Renlarex.RequestModifyOrder.Parser.ParseFrom(bytes);
+                    var m = Rti.RequestModifyOrder.Parser.ParseFrom(bytes);
                     lock (Modifies) Modifies.Add(m);
-                    var resp = new Renlarex.ResponseModifyOrder { TemplateId = 315, BasketId = m.BasketId };
+                    var resp = new Rti.ResponseModifyOrder { TemplateId = 315, BasketId = m.BasketId };
                     resp.UserMsg.Add(echo);
                     // A modify without its account fields is counted but not refused here. It then
                     // fails the account match below, unless the order's account is itself empty.
@@ -491,16 +491,16 @@ public static partial class SelfTestRithmic
                         o.Qty = m.Quantity;
                         if (m.HasPrice) o.Price = m.Price;
                         if (m.HasTriggerPrice) o.Trigger = m.TriggerPrice;
-                        await BroadcastAsync(Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.ModifyRcvdFromClnt, "Modify received from client"));
-                        await BroadcastAsync(Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.Modified, "open"));
+                        await BroadcastAsync(Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.ModifyRcvdFromClnt, "Modify received from client"));
+                        await BroadcastAsync(Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.Modified, "open"));
                     }
                     break;
                 }
                 case 316: // RequestCancelOrder
                 {
-                    var m = Renlarex.RequestCancelOrder.Parser.ParseFrom(bytes);
+                    var m = Rti.RequestCancelOrder.Parser.ParseFrom(bytes);
                     lock (Cancels) Cancels.Add(m);
-                    var resp = new Renlarex.ResponseCancelOrder { TemplateId = 317, BasketId = m.BasketId };
+                    var resp = new Rti.ResponseCancelOrder { TemplateId = 317, BasketId = m.BasketId };
                     resp.UserMsg.Add(echo);
                     if (!m.HasAccountId || !m.HasFcmId || !m.HasIbId)
                         Interlocked.Increment(ref RequestsWithoutAccount);
@@ -516,9 +516,9 @@ public static partial class SelfTestRithmic
                     o.Open = false;
                     resp.RpCode.Add("0");
                     await SendAsync(c, resp);
-                    await BroadcastAsync(Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.CancelRcvdFromClnt, "Cancel received from client"));
-                    await BroadcastAsync(Exchange(o, Renlarex.ExchangeOrderNotification.Types.NotifyType.Cancel));
-                    var term = Notify(o, Renlarex.RithmicOrderNotification.Types.NotifyType.Complete, "complete");
+                    await BroadcastAsync(Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.CancelRcvdFromClnt, "Cancel received from client"));
+                    await BroadcastAsync(Exchange(o, Rti.ExchangeOrderNotification.Types.NotifyType.Cancel));
+                    var term = Notify(o, Rti.RithmicOrderNotification.Types.NotifyType.Complete, "complete");
                     term.CompletionReason = "C";
                     await BroadcastAsync(term);
                     break;
@@ -546,10 +546,10 @@ public static partial class SelfTestRithmic
 
         private static string Key(string account, string symbol) => $"{account}|{symbol}";
 
-        private Renlarex.InstrumentPnLPositionUpdate Row(string account, string symbol, string exchange,
+        private Rti.InstrumentPnLPositionUpdate Row(string account, string symbol, string exchange,
             int net, bool snapshot)
         {
-            var r = new Renlarex.InstrumentPnLPositionUpdate
+            var r = new Rti.InstrumentPnLPositionUpdate
             {
                 TemplateId = 450,
                 Symbol = symbol,
@@ -562,10 +562,10 @@ public static partial class SelfTestRithmic
             return r;
         }
 
-        private Renlarex.ExchangeOrderNotification Exchange(MockOrder o, Renlarex.ExchangeOrderNotification.Types.NotifyType type,
-            Action<Renlarex.ExchangeOrderNotification>? more = null)
+        private Rti.ExchangeOrderNotification Exchange(MockOrder o, Rti.ExchangeOrderNotification.Types.NotifyType type,
+            Action<Rti.ExchangeOrderNotification>? more = null)
         {
-            var n = new Renlarex.ExchangeOrderNotification
+            var n = new Rti.ExchangeOrderNotification
             {
                 TemplateId = 352,
                 NotifyType = type,
@@ -579,10 +579,10 @@ public static partial class SelfTestRithmic
             return n;
         }
 
-        private Renlarex.RithmicOrderNotification Notify(MockOrder o, Renlarex.RithmicOrderNotification.Types.NotifyType type,
+        private Rti.RithmicOrderNotification Notify(MockOrder o, Rti.RithmicOrderNotification.Types.NotifyType type,
             string status, bool snapshot = false)
         {
-            var n = new Renlarex.RithmicOrderNotification
+            var n = new Rti.RithmicOrderNotification
             {
                 TemplateId = 351,
                 NotifyType = type,
@@ -592,8 +592,8 @@ public static partial class SelfTestRithmic
                 Symbol = o.Symbol,
                 Exchange = o.Exchange,
                 Quantity = o.Qty,
-                TransactionType = (Renlarex.RithmicOrderNotification.Types.TransactionType)o.Side,
-                PriceType = (Renlarex.RithmicOrderNotification.Types.PriceType)o.PriceType,
+                TransactionType = (Rti.RithmicOrderNotification.Types.TransactionType)o.Side,
+                PriceType = (Rti.RithmicOrderNotification.Types.PriceType)o.PriceType,
                 TotalFillSize = o.Filled,
                 TotalUnfilledSize = o.Qty - o.Filled
             };
@@ -610,7 +610,7 @@ public static partial class SelfTestRithmic
         private async Task BroadcastAsync(IMessage m, string account)
         {
             // PnL messages go by PnL subscriptions, everything else by order subscriptions.
-            bool pnl = m is Renlarex.InstrumentPnLPositionUpdate or Renlarex.AccountPnLPositionUpdate;
+            bool pnl = m is Rti.InstrumentPnLPositionUpdate or Rti.AccountPnLPositionUpdate;
             foreach (var c in conns.Keys)
                 if (pnl ? c.Pnl && (c.PnlAccounts.ContainsKey(account) || c.PnlAccounts.ContainsKey("*"))
                         : c.OrderUpdates && (c.OrderAccounts.ContainsKey(account) || c.OrderAccounts.ContainsKey("*")))
@@ -622,15 +622,15 @@ public static partial class SelfTestRithmic
         /// OrderNewsWithoutAccount set the notification carries none and would match no
         /// subscription.
         /// </summary>
-        private Task BroadcastAsync(Renlarex.RithmicOrderNotification n) =>
+        private Task BroadcastAsync(Rti.RithmicOrderNotification n) =>
             BroadcastAsync(n, orders.TryGetValue(n.BasketId, out var o) ? o.Account : n.AccountId);
 
-        private Task BroadcastAsync(Renlarex.ExchangeOrderNotification n) =>
+        private Task BroadcastAsync(Rti.ExchangeOrderNotification n) =>
             BroadcastAsync(n, orders.TryGetValue(n.BasketId, out var o) ? o.Account : n.AccountId);
 
         /// <summary>Account balance updates - the balance and cash fields.</summary>
         public Task PublishAccountValuesAsync(string account, double balance, double cash) =>
-            BroadcastAsync(new Renlarex.AccountPnLPositionUpdate
+            BroadcastAsync(new Rti.AccountPnLPositionUpdate
             {
                 TemplateId = 451,
                 AccountId = account,
@@ -643,7 +643,7 @@ public static partial class SelfTestRithmic
         /// Only the day-closed and open PnL fields are set; balance fields are left out.
         /// </summary>
         public Task PublishPnlAsync(string account, double dayClosed, double open) =>
-            BroadcastAsync(new Renlarex.AccountPnLPositionUpdate
+            BroadcastAsync(new Rti.AccountPnLPositionUpdate
             {
                 TemplateId = 451,
                 AccountId = account,
@@ -654,7 +654,7 @@ public static partial class SelfTestRithmic
         /// <summary>Publish the account's liquidation cutoff, bearing the account it is
         /// the level of.</summary>
         public Task PublishLiquidationLevelAsync(string account, double level) =>
-            BroadcastAsync(new Renlarex.AccountPnLPositionUpdate
+            BroadcastAsync(new Rti.AccountPnLPositionUpdate
             {
                 TemplateId = 451,
                 AccountId = account,
@@ -675,7 +675,7 @@ public static partial class SelfTestRithmic
                 Exchange = "CME",
                 Qty = 1,
                 Side = 1,
-                PriceType = (int)Renlarex.RequestNewOrder.Types.PriceType.Market,
+                PriceType = (int)Rti.RequestNewOrder.Types.PriceType.Market,
                 Filled = 1,
                 Open = false
             };
@@ -683,7 +683,7 @@ public static partial class SelfTestRithmic
             orders[o.Basket] = o;
             // Sent straight to the user's type 2 connections, whatever their subscriptions. No
             // order notification precedes the fill.
-            var fill = Exchange(o, Renlarex.ExchangeOrderNotification.Types.NotifyType.Fill, n =>
+            var fill = Exchange(o, Rti.ExchangeOrderNotification.Types.NotifyType.Fill, n =>
             {
                 n.FillSize = 1;
                 n.FillPrice = 20000;

@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Threading.Channels;
-using Renlarex;
+using Rti;
 
 namespace SolviVel;
 

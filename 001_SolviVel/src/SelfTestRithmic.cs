@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using Renlarex;
+using Rti;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;

@@ -291,7 +291,7 @@ public static class SelfTestRithmicAuto
         var bought = await Until(() => mock.RealPosition("NQZ6", "ON1") == 1 && rig.F("R-ON")!.Holding("NQZ6") == 1 && !rig.F("R-ON")!.HasOrdersInFlight, 8000);
         rig.Engine.Post(Leader(0));
         var sold = await Until(() => mock.RealPosition("NQZ6", "ON1") == 0 && rig.F("R-ON")!.Holding("NQZ6") == 0 && !rig.F("R-ON")!.HasOrdersInFlight, 8000);
-        List<Renlarex.RequestNewOrder> toOn;
+        List<Rti.RequestNewOrder> toOn;
         lock (mock.NewOrders) toOn = mock.NewOrders.Skip(sent).Where(o => o.AccountId.StartsWith("ON", StringComparison.Ordinal)).ToList();
         check("auto B2: its own account keeps copying exactly as before: the leader's entry and exit reach ON1 only (account_id ON1); nothing reaches ON2 or ON3 (ON2's own +2 untouched)",
               bought && sold && toOn.Count >= 2 && toOn.All(o => o.AccountId == "ON1") && mock.RealPosition("NQZ6", "ON2") == 2 && mock.RealPosition("NQZ6", "ON3") == 0);

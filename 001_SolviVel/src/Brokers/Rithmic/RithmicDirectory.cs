@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using Renlarex;
+using Rti;
 
 namespace SolviVel.Brokers.Rithmic;
 

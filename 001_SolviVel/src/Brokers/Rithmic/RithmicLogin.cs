@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Google.Protobuf;
-using Renlarex;
+using Rti;
 
 namespace SolviVel.Brokers.Rithmic;
 

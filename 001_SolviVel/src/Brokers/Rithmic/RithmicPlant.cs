@@ -3,7 +3,7 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Threading;
 using Google.Protobuf;
-using Renlarex;
+using Rti;
 namespace SolviVel.Brokers.Rithmic;
 /// <summary>One WebSocket connection (a "plant"): login, keep-alive, send, receive, return rows.</summary>
 sealed class RithmicPlant : IAsyncDisposable
