@@ -5,9 +5,6 @@ namespace SolviVel;
 
 public sealed partial class ConnectionCheck
 {
-    /// <summary>
-    /// Shared by every instance in the process, so only one holder at a time across all checks.
-    /// </summary>
     private readonly BridgeConfig config;
     private readonly Func<FollowerRoster> roster;
     private readonly Func<string, CancellationToken, Task<bool>> send;
@@ -40,6 +37,9 @@ public sealed partial class ConnectionCheck
     /// </summary>
     public static readonly Regex IdPattern = new("^[A-Za-z0-9]{1,24}$");
 
+    /// <summary>
+    /// Shared by every instance in the process, so only one holder at a time across all checks.
+    /// </summary>
     private static readonly SemaphoreSlim LoginGate = new(1, 1);
 
     private static volatile string gateHolder = "";
@@ -184,10 +184,10 @@ public sealed partial class ConnectionCheck
         var text = (words ?? "").ToLowerInvariant();
         if (text.Length == 0) return false;
 
-        string[] verdict = ["password", "passwd", "lock", "disabled", "expired", "suspend", "permission", "denied", "limit", "session", "attempt", "invalid login", "bad input", "logon failed", "login failed"];
+        string[] credentialWords = ["password", "passwd", "lock", "disabled", "expired", "suspend", "permission", "denied", "limit", "session", "attempt", "invalid login", "bad input", "logon failed", "login failed"];
         // Words about the credentials win. "unknown password" returns false, while "user not
         // found" returns true.
-        if (verdict.Any(text.Contains))
+        if (credentialWords.Any(text.Contains))
             return false;
 
         var unknown = text.Contains("unknown") || text.Contains("not found")
@@ -203,17 +203,17 @@ public sealed partial class ConnectionCheck
     /// Lower-cases the text, splits on anything that is not a letter and keeps words of 3 or more
     /// letters. Example: "Alpha Beta 02" gives alpha and beta.
     /// </summary>
-    internal static IEnumerable<string> yn(string s) => Regex.Split(s.ToLowerInvariant(), "[^a-z]+").Where(x => x.Length >= 3)
+    internal static IEnumerable<string> HintWords(string s) => Regex.Split(s.ToLowerInvariant(), "[^a-z]+").Where(x => x.Length >= 3)
         .Where(x => x is not "rithmic" and not "trading" and not "futures" and not "paper" and not "test" and not "prop" and not "llc" and not "inc" and not "the" and not "funded");
 
     internal static List<string> OtherSystems(string picked, IReadOnlyList<string> listed, string name, string user)
     {
-        var hints = new HashSet<string>(yn(picked).Concat(yn(name)).Concat(yn(user)));
+        var hints = new HashSet<string>(HintWords(picked).Concat(HintWords(name)).Concat(HintWords(user)));
         var rest = listed.Where(x => !string.Equals(x, picked, StringComparison.OrdinalIgnoreCase)).ToList();
 
         // Systems sharing a word with the picked system, the name or the user come first, in
         // listed order. The two named systems are added after them, if listed.
-        var picks = new List<string>(rest.Where(x => yn(x).Any(hints.Contains)));
+        var picks = new List<string>(rest.Where(x => HintWords(x).Any(hints.Contains)));
         foreach (var known in new[] { "Rithmic Paper Trading", "Rithmic 01" })
         {
             var found = rest.FirstOrDefault(x => string.Equals(x, known, StringComparison.OrdinalIgnoreCase));
@@ -282,7 +282,7 @@ public sealed partial class ConnectionCheck
     {
         if (automatic)
         {
-            var found = Brokers.RithmicAccounts.Fit(listed).Item1;
+            var found = Brokers.RithmicAccounts.Fit(listed).Accounts;
             // Returns true only when the follower is left copying to several accounts.
             if (!stayAll && (shared || Brokers.RithmicAccounts.OneAccount(f.AccountId, found)))
             {
@@ -297,7 +297,7 @@ public sealed partial class ConnectionCheck
         }
         if (several || (!oneOnly && f.AccountId.Trim().Length == 0 && listed.Count > 1))
         {
-            if (!Brokers.RithmicAccounts.IsMulti(f) || Brokers.RithmicAccounts.Parse(f.Accounts).Item1)
+            if (!Brokers.RithmicAccounts.IsMulti(f) || Brokers.RithmicAccounts.Parse(f.Accounts).all)
                 f.Accounts = "all";
             f.AccountsSeen = Brokers.RithmicAccounts.Join(listed);
             return true;

@@ -355,13 +355,13 @@ public sealed class CopyEngine
             }
             else if (ntFollower != null)
             {
-                var nt2 = "this account is also the NinjaTrader follower " + ntFollower.Name + ": one account, one follower";
+                var alsoNtNote = "this account is also the NinjaTrader follower " + ntFollower.Name + ": one account, one follower";
                 // A Rithmic account that is already a NinjaTrader follower is blocked, so one
                 // account is not sent orders from two sessions.
-                if (!r.Blocked || r.StatusNote != nt2)
+                if (!r.Blocked || r.StatusNote != alsoNtNote)
                 {
-                    r.Block(nt2);
-                    Log.Error($"{f.Name}: Rithmic account {r.AccountId} {nt2}. Nothing is sent to it from here.");
+                    r.Block(alsoNtNote);
+                    Log.Error($"{f.Name}: Rithmic account {r.AccountId} {alsoNtNote}. Nothing is sent to it from here.");
                 }
             }
             else
@@ -726,10 +726,9 @@ public sealed class CopyEngine
 
             case "position":
                 // Any account's update is recorded; only the instrument leader's change is copied.
-                var posResult = SetLeaderPosition(evt);
                 // Copying needs a recorded leader change (not null), a hello, and a finished
                 // snapshot.
-                if (posResult is not { } pr || !helloSeen || !snapshotDone)
+                if (SetLeaderPosition(evt) is not { } pr || !helloSeen || !snapshotDone)
                     break;           // a snapshot follows and covers everything
                 var info = pr.Position;
                 var gen = generation;
@@ -877,21 +876,21 @@ public sealed class CopyEngine
                     break;
                 }
                 // The target is not null here: refuse is empty only when a target was found.
-                var target2 = target!;
-                if (target2.Broker is NtBrokerSession tnt)
+                var chosen = target!;
+                if (chosen.Broker is NtBrokerSession tnt)
                     tnt.BeginFlatten();
-                var usableOne = target2.Usable;
+                var usableOne = chosen.Usable;
                 // The leader book is copied now, so the flatten works from the positions at the
                 // moment of the request.
                 var leadersNow = leaderPositions.Values.ToList();
                 flattenMs = Environment.TickCount64;
-                Log.Warn("FLATTEN " + target2.Name + " from NinjaTrader (this account only; copying goes on for the others).");
-                target2.Post(async ct =>
+                Log.Warn("FLATTEN " + chosen.Name + " from NinjaTrader (this account only; copying goes on for the others).");
+                chosen.Post(async ct =>
                 {
-                    var o = await target2.FlattenOneAsync(ct, usableOne, leadersNow);
+                    var o = await chosen.FlattenOneAsync(ct, usableOne, leadersNow);
                     if (addonNews)
                         await wire.SendAsync(NtBrokerSession.Json(
-                            ("type", "flatten_report"), ("name", target2.Name), ("kind", o.Kind), ("text", o.Text), ("one", true)), CancellationToken.None);
+                            ("type", "flatten_report"), ("name", chosen.Name), ("kind", o.Kind), ("text", o.Text), ("one", true)), CancellationToken.None);
                 });
                 break;
             }
@@ -913,38 +912,38 @@ public sealed class CopyEngine
                 break;
 
             case "f_watch_end":
-                var nt = NtFollower(evt.Account);
-                if (nt == null) break;
-                var wend = (NtBrokerSession)nt.Broker;
+                var watched = NtFollower(evt.Account);
+                if (watched == null) break;
+                var watchedSession = (NtBrokerSession)watched.Broker;
                 // OnWatchEnd must run before PostReconcile, because a reconcile of an unwatched
                 // NinjaTrader follower is not posted at snap_end.
-                wend.OnWatchEnd();       // before the reconcile runs: its watched gate reads this
+                watchedSession.OnWatchEnd();       // before the reconcile runs: its watched gate reads this
                 // A successful read clears the remembered failure, so the next failure is logged
                 // again.
-                lastCommandError.Remove(nt.Name);
-                if (wend.WasResync)
-                    Log.Good(nt.Name + ": NinjaTrader account " + evt.Account + " read again: every copy order it knows is reported, any it does not know is settled against the account's position.");
+                lastCommandError.Remove(watched.Name);
+                if (watchedSession.WasResync)
+                    Log.Good(watched.Name + ": NinjaTrader account " + evt.Account + " read again: every copy order it knows is reported, any it does not know is settled against the account's position.");
                 else
                 {
-                    Log.Good(nt.Name + ": NinjaTrader account " + evt.Account + " found.");
+                    Log.Good(watched.Name + ": NinjaTrader account " + evt.Account + " found.");
                     if (!snapshotDone) break;   // the snapshot that follows reconciles everything
-                    PostReconcile(nt);          // once the account is under watch
+                    PostReconcile(watched);          // once the account is under watch
                 }
                 break;
 
             case "cmd_result":
                 // A failed watch or unchecked command that repeats the last failure is not logged again.
                 if (evt.Ok) break;
-                var nt2 = NtFollower(evt.Account);
-                if (nt2 == null) break;
-                ((NtBrokerSession)nt2.Broker).OnCommandFailed(evt);
+                var failedFollower = NtFollower(evt.Account);
+                if (failedFollower == null) break;
+                ((NtBrokerSession)failedFollower.Broker).OnCommandFailed(evt);
                 var failLine = evt.Cmd + ": " + evt.Error;
                 // Only watch commands and "unchecked" failures are de-duplicated. Any other
                 // refused command is logged every time.
-                if ((evt.Cmd == "cmd_watch" || evt.Code == "unchecked") && lastCommandError.TryGetValue(nt2.Name, out var prevFail) && prevFail == failLine)
+                if ((evt.Cmd == "cmd_watch" || evt.Code == "unchecked") && lastCommandError.TryGetValue(failedFollower.Name, out var prevFail) && prevFail == failLine)
                     break;
-                Log.Warn(nt2.Name + ": NinjaTrader refused " + failLine);
-                lastCommandError[nt2.Name] = failLine;
+                Log.Warn(failedFollower.Name + ": NinjaTrader refused " + failLine);
+                lastCommandError[failedFollower.Name] = failLine;
                 break;
 
             case FollowerStarted:

@@ -328,8 +328,8 @@ public sealed class CopyPlanner
         }
         // Reported values are looked up under the configured account, or under the follower's name
         // when none is configured.
-        var local = f.Config.Account.Length > 0 ? f.Config.Account : f.Name;
-        return values.TryGetValue(local, out v);
+        var account = f.Config.Account.Length > 0 ? f.Config.Account : f.Name;
+        return values.TryGetValue(account, out v);
     }
 
     private static CopyTarget TargetOf(Follower f, CopyPlanConfig plan, Trade? trade, int before, int now, int guard)

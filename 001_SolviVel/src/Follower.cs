@@ -190,8 +190,8 @@ public sealed class Follower
             if (slowNote.Length > 0) return slowNote;
             // A follower left out of the plan shows the broker's note meant for an unarmed
             // account.
-            var unarmed = Excluded ? Broker.NoteWithoutArming : Broker.StatusNote;
-            if (unarmed.Length > 0) return unarmed;
+            var note = Excluded ? Broker.NoteWithoutArming : Broker.StatusNote;
+            if (note.Length > 0) return note;
             var step = StepNote;
             if (step.Length > 0) return step;
             var cap = meter.Note(Login);
@@ -756,11 +756,11 @@ public sealed class Follower
         var expected = book.Expected;
 
         // Growth toward the target is an entry.
-        var flipAfterExit = target != 0 && Math.Sign(expected) != -Math.Sign(target) && Math.Abs(target) > Math.Abs(expected);
+        var grows = target != 0 && Math.Sign(expected) != -Math.Sign(target) && Math.Abs(target) > Math.Abs(expected);
 
         var blocked = "";
         var first = false;
-        if (flipAfterExit)
+        if (grows)
         {
             // Growth is refused while unarmed, retiring, when the broker takes no new orders, when
             // the book is out of step, or when the market sits out. Once a book is out of step,
@@ -852,12 +852,12 @@ public sealed class Follower
 
         // The side is spelled in exit and entry terms: a buying exit is BuyToCover, and a selling
         // entry is SellShort.
-        var cop = exit ? (signed > 0 ? "BuyToCover" : "Sell") : (signed > 0 ? "Buy" : "SellShort");
+        var ntAction = exit ? (signed > 0 ? "BuyToCover" : "Sell") : (signed > 0 ? "Buy" : "SellShort");
         // A tag is "SP:", up to 8 characters of the session, ":", the four-character run id, then
         // a sequence number shared by all followers. Reconcile recognizes the bridge's orders by
         // the "SP:" prefix.
         var request = new OrderRequest(TagPrefix + RunId + Interlocked.Increment(ref tagSeq).ToString(System.Globalization.CultureInfo.InvariantCulture),
-            book.Symbol, book.Exchange, side, BrokerOrderType.Market, qty, 0, 0, "DAY", book.Instrument, cop, Exit: exit);
+            book.Symbol, book.Exchange, side, BrokerOrderType.Market, qty, 0, 0, "DAY", book.Instrument, ntAction, Exit: exit);
 
         var sentMs = Environment.TickCount64;
         // LastFillMs is also set at send, so a book's last activity counts from the send until a
@@ -1147,8 +1147,8 @@ public sealed class Follower
 
             // Ended orders for this book are forgotten too, so a late fill cannot add to a count
             // the account has just corrected.
-            foreach (var ledId in endedUnfilled.Where(kv => kv.Value.Book == book).Select(kv => kv.Key).ToList())
-                endedUnfilled.Remove(ledId);
+            foreach (var id in endedUnfilled.Where(kv => kv.Value.Book == book).Select(kv => kv.Key).ToList())
+                endedUnfilled.Remove(id);
 
             var before = book.Held;
             // Only what the account still holds on the same side is kept as the bridge's own.
@@ -1191,12 +1191,12 @@ public sealed class Follower
             // Not one of the plan's markets and nothing here: no caption. What is held here is said.
             var off = offRoots;
             // A market out of the plan shows only while the bridge still counts something there.
-            var none = books.Values.Where(b => !b.InStep && (!off.Contains(RootOf(b.Symbol)) || b.Expected != 0 || b.Held != 0))
+            var outOfStep = books.Values.Where(b => !b.InStep && (!off.Contains(RootOf(b.Symbol)) || b.Expected != 0 || b.Held != 0))
                 .OrderBy(b => b.Symbol, StringComparer.Ordinal).ToList();
-            if (none.Count == 0) return "";
+            if (outOfStep.Count == 0) return "";
             // A reason is added only when exactly one market is out of step.
-            var reason = none.Count == 1 && none[0].StepWhy.Length > 0 ? " (" + none[0].StepWhy + ")" : "";
-            return "not copying " + string.Join(", ", none.Select(b => b.Symbol)) + " until the leader is flat there" + reason;
+            var reason = outOfStep.Count == 1 && outOfStep[0].StepWhy.Length > 0 ? " (" + outOfStep[0].StepWhy + ")" : "";
+            return "not copying " + string.Join(", ", outOfStep.Select(b => b.Symbol)) + " until the leader is flat there" + reason;
         }
     }
 

@@ -33,7 +33,7 @@ public static class Log
     /// </summary>
     public static bool ConsoleInBackground { get; set; }
 
-    private static readonly ConcurrentQueue<(string Line, ConsoleColor? Couleur)> ConsoleLines = new();
+    private static readonly ConcurrentQueue<(string Line, ConsoleColor? Color)> ConsoleLines = new();
     private static readonly AutoResetEvent ConsoleWake = new(false);
     private static Thread? consoleWriter;
     /// <summary>
@@ -81,9 +81,9 @@ public static class Log
                 Interlocked.Decrement(ref consoleWaiting);
                 try
                 {
-                    if (next.Couleur != null) Console.ForegroundColor = next.Couleur.Value;
+                    if (next.Color != null) Console.ForegroundColor = next.Color.Value;
                     Console.WriteLine(next.Line);
-                    if (next.Couleur != null) Console.ResetColor();
+                    if (next.Color != null) Console.ResetColor();
                 }
                 catch
                 {

@@ -33,7 +33,7 @@ public static class Program
         configPath = Path.GetFullPath(configPath);
         Log.FilePath = Path.Combine(Path.GetDirectoryName(configPath)!, "bridge.log");
         PipeLink.ConfigFile = configPath;
-        // Rithmic logins refused in earlier runs are not sent again (rule 9).
+        // Rithmic logins refused in earlier runs are not sent again.
         RithmicSession.RefusedFile = Path.Combine(Path.GetDirectoryName(configPath)!, "refused-logins.bin");
         RithmicSession.LoadRefused();
         var config = BridgeConfig.Load(configPath);

@@ -19,12 +19,12 @@ public sealed class RequestMeter
     /// <summary>Logins already warned about; one is warned again only after its count fell back below the level.</summary>
     private readonly HashSet<string> warned = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <param name="requestsPerSecond">The hourly warning level its callers hand over (bridge.json's
+    /// <param name="warnPerHour">The hourly warning level its callers hand over (bridge.json's
     /// requestWarnPerHour); 0 or less takes nine tenths of the allowance.</param>
     /// <param name="clock">The time now, UTC; null reads the system clock.</param>
-    public RequestMeter(int requestsPerSecond = 0, Func<DateTime>? clock = null)
+    public RequestMeter(int warnPerHour = 0, Func<DateTime>? clock = null)
     {
-        warnAt = requestsPerSecond > 0 ? requestsPerSecond : Allowance * 9 / 10;
+        warnAt = warnPerHour > 0 ? warnPerHour : Allowance * 9 / 10;
         now = clock ?? (() => DateTime.UtcNow);
     }
 

@@ -190,16 +190,16 @@ public sealed class HeadlineSquawk
                     await Task.Delay(hold, ct);            // no fetch while told to wait — that would only be refused again
                 }
                 List<(string Key, string Title)>? headlines;
-                TimeSpan since, settled;
+                TimeSpan since, interval;
                 // TickCount64 is monotonic, so a wall-clock change cannot fake the gap; zero means
                 // the feed was never asked.
-                lock (gate) { headlines = lastItems; since = lastAskedMs == 0 ? TimeSpan.MaxValue : TimeSpan.FromMilliseconds(Environment.TickCount64 - lastAskedMs); settled = every; }
+                lock (gate) { headlines = lastItems; since = lastAskedMs == 0 ? TimeSpan.MaxValue : TimeSpan.FromMilliseconds(Environment.TickCount64 - lastAskedMs); interval = every; }
                 // Only the first round after Play reuses the copy. With every 60 s and the last
                 // ask 20 s ago, that copy is spoken and the next fetch comes 40 s later.
-                if (first && headlines != null && since.TotalMilliseconds < settled.TotalMilliseconds)
+                if (first && headlines != null && since.TotalMilliseconds < interval.TotalMilliseconds)
                 {
                     // the feed was read this recently already — speak that copy rather than ask again
-                    nextIn = TimeSpan.FromMilliseconds(settled.TotalMilliseconds - since.TotalMilliseconds);
+                    nextIn = TimeSpan.FromMilliseconds(interval.TotalMilliseconds - since.TotalMilliseconds);
                 }
                 else
                     headlines = await FetchAsync(ct);

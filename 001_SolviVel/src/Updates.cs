@@ -189,11 +189,11 @@ public sealed class Updater
                     progress?.Invoke(done, m.PackageBytes);
                 }
             }
-            string bad = PackageProblem(part, m);
-            if (bad.Length > 0)
+            string packageProblem = PackageProblem(part, m);
+            if (packageProblem.Length > 0)
             {
                 File.Delete(part);
-                return $"{bad}. Nothing was installed.";
+                return $"{packageProblem}. Nothing was installed.";
             }
 
             // Replaces a verified copy left by an earlier attempt.
@@ -202,12 +202,12 @@ public sealed class Updater
             // interrupted run are removed.
             if (Directory.Exists(staging)) Directory.Delete(staging, recursive: true);
             ZipFile.ExtractToDirectory(zip, staging);        // flat zip: bridge\, ninjatrader\, VERSION.txt at top
-            string bad2 = ContentsProblem(staging, m.Version);
-            if (bad2.Length > 0)
+            string contentsProblem = ContentsProblem(staging, m.Version);
+            if (contentsProblem.Length > 0)
             {
                 Directory.Delete(staging, true);
                 File.Delete(zip);
-                return $"{bad2}. Nothing was installed.";
+                return $"{contentsProblem}. Nothing was installed.";
             }
 
             if (Directory.Exists(target))                   // a folder left by an interrupted install

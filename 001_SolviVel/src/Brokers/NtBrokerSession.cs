@@ -333,8 +333,7 @@ public sealed class NtBrokerSession : IBrokerSession, IAsyncDisposable, IArmable
     public void OnWatchEnd()
     {
         // Copied before it is reset, so WasResync describes the watch that is ending.
-        bool resync = resyncing;
-        WasResync = resync;
+        WasResync = resyncing;
         resyncing = false;
         List<BrokerOrder> stranded;
         lock (gate)
@@ -377,7 +376,7 @@ public sealed class NtBrokerSession : IBrokerSession, IAsyncDisposable, IArmable
         // whatever TryMap leaves in the outputs.
         Symbols.TryMap(m.Root, m.Expiry, out var symbol, out var exchange);
         // Every other action, SellShort included, is a sell.
-        var sender = m.Action is "Buy" or "BuyToCover" ? Side.Buy : Side.Sell;
+        var side = m.Action is "Buy" or "BuyToCover" ? Side.Buy : Side.Sell;
         var type = m.OrderType switch
         {
             "Limit" => BrokerOrderType.Limit,
@@ -387,7 +386,7 @@ public sealed class NtBrokerSession : IBrokerSession, IAsyncDisposable, IArmable
         };
 
         // An update that repeats what is already known is not passed on.
-        var next = new BrokerOrder(m.Tag, m.Tag, symbol, exchange, sender, type, m.Qty,
+        var next = new BrokerOrder(m.Tag, m.Tag, symbol, exchange, side, type, m.Qty,
             m.Filled, m.Limit, m.Stop, m.AvgFill, state,
             state == BrokerOrderState.Rejected ? m.Error : "");
 
@@ -438,7 +437,7 @@ public sealed class NtBrokerSession : IBrokerSession, IAsyncDisposable, IArmable
         lock (gate)
             return positions.Select(p => new PositionDetail(
                 p.Key, p.Value,
-                averages.TryGetValue(p.Key, out var o) ? o : 0,
+                averages.TryGetValue(p.Key, out var avg) ? avg : 0,
                 null)).ToList();  // the add-on's stream carries no P&L to mirror
     }
 
@@ -468,9 +467,8 @@ public sealed class NtBrokerSession : IBrokerSession, IAsyncDisposable, IArmable
             if (orders.TryGetValue(m.Tag, out var o) && o.IsOpen)
             {
                 // When the add-on did not know the real position, RealPosition stays null, not 0.
-                var next = o with { State = BrokerOrderState.Rejected, Reason = m.Error,
+                failed = o with { State = BrokerOrderState.Rejected, Reason = m.Error,
                     RealPosition = m.RealKnown ? m.Real : null, Unchecked = m.Code == "unchecked" };
-                failed = next;
                 orders[m.Tag] = failed;
             }
         }

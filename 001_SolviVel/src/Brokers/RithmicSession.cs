@@ -192,8 +192,7 @@ public sealed class RithmicSession : IBrokerSession, IArmable
         if (!login.LoggedIn) return login.Note.Length > 0 ? login.Note : "Rithmic connection is down";
         if (acct.Note.Length > 0) return acct.Note;
         if (acct.Unavailable.Length > 0) return acct.Unavailable;
-        var routes = login.RoutesOf(acct);
-        if (routes.Count <= 0) return "this Rithmic login has no trade routes, so nothing can be placed";
+        if (login.RoutesOf(acct).Count <= 0) return "this Rithmic login has no trade routes, so nothing can be placed";
         if (!PositionsKnown)
             return "positions unknown (the Rithmic PnL connection is down): nothing new is opened, and exits wait until it is back";
         // Reached only once routes and positions are fine; an earlier problem hides what Rithmic

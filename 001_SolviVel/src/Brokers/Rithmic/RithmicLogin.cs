@@ -600,12 +600,12 @@ internal sealed class RithmicLogin : IAsyncDisposable
         }
     }
 
-    /// <summary>Keeps the login up: logs in again after a drop, the PnL connection alone when only it
-    /// went, and asks again for what Rithmic did not answer.</summary>
     /// <summary>How long a PnL plant's login may take: a connection that takes the login and never answers
     /// must not keep the positions unknown for long.</summary>
     private static readonly TimeSpan PnlLoginWait = TimeSpan.FromSeconds(5);
 
+    /// <summary>Keeps the login up: logs in again after a drop, the PnL connection alone when only it
+    /// went, and asks again for what Rithmic did not answer.</summary>
     private async Task KeepUpAsync()
     {
         var ct = life.Token;
@@ -914,14 +914,14 @@ internal sealed class RithmicLogin : IAsyncDisposable
         if (id.Length == 0) return;
         var said = $"Rithmic says account {id}: {u.UpdateType}" + (u.AccountStatus.Length > 0 ? ", status " + u.AccountStatus : "");
         var a = ById(id);
-        bool own = a != null && IsOwn(a);
+        bool isOwn = a != null && IsOwn(a);
         List<string> now;
         lock (gate)
         {
             now = listed.ToList();
             if (u.FcmId.Length > 0 || u.IbId.Length > 0) firms[id] = (u.FcmId, u.IbId);
         }
-        if (RithmicAccounts.IsRemoval(u.UpdateType) || (!own && RithmicAccounts.IsInactive(u.AccountStatus)))
+        if (RithmicAccounts.IsRemoval(u.UpdateType) || (!isOwn && RithmicAccounts.IsInactive(u.AccountStatus)))
         {
             if (!RithmicAccounts.IsRemoval(u.UpdateType)) lock (gate) inactive.Add(id);
             now.Remove(id);
@@ -932,11 +932,11 @@ internal sealed class RithmicLogin : IAsyncDisposable
                 if (!a.Parked) a.Note = NotListedNote;
                 a.PositionsKnown = false;
             }
-            if (own) Log.Error($"{a!.Name}: {said}: Rithmic no longer lists account {id} on this login. It stays this connection's account that copies: unavailable, nothing sent to it, until Rithmic gives it back.");
+            if (isOwn) Log.Error($"{a!.Name}: {said}: Rithmic no longer lists account {id} on this login. It stays this connection's account that copies: unavailable, nothing sent to it, until Rithmic gives it back.");
             else Log.Warn($"{Name}: {said}: it is left out.");
             return;
         }
-        if (own && RithmicAccounts.IsInactive(u.AccountStatus))
+        if (isOwn && RithmicAccounts.IsInactive(u.AccountStatus))
         {
             a!.RithmicSays = $"Rithmic says its status is \"{u.AccountStatus}\"";
             Log.Error($"{a.Name}: {said}: {id}, the account that copies, has the status \"{u.AccountStatus}\"; it goes on copying. CHECK THIS ACCOUNT.");
@@ -1123,7 +1123,7 @@ internal sealed class RithmicLogin : IAsyncDisposable
         a.Session.Raise(View(o) with { RealPosition = real, OutcomeUnknown = true });
     }
 
-    /// <summary>An exit goes only against the account's real position, read afresh from Rithmic (rule 10):
+    /// <summary>An exit goes only against the account's real position, read afresh from Rithmic:
     /// never more than it holds less what is already working to close it, so it can never open a position.</summary>
     private async Task CheckExitAsync(Acct a, OrderRequest r, CancellationToken ct)
     {
