@@ -210,7 +210,7 @@ public static class SelfTestNinja
             nt.OnCommandFailed(new LeaderMessage { Type = "cmd_result", Cmd = "cmd_place", Account = "APEX-1",
                 Tag = maybeTag, Code = "maybe_sent", Error = "NinjaTrader failed while submitting the order (NinjaTrader's Account.Submit) on APEX-1 (the order MAY have reached the broker: check the account): System.NullReferenceException" });
             await Until(() => f.Warning.Contains("MAY have reached"));
-            // Waits past the retry delay, so an owed exit would have gone by the retry at 188.
+            // Waits past the retry delay, so an owed exit would have gone by the retry.
             await Task.Delay(1100);
             f.Post(ct => f.RetryOwedExits(ct)); await Task.Delay(300);
             check("0.7.1 review: an exit that failed inside NinjaTrader's Submit (it may have gone) is never sent again by itself",

@@ -329,11 +329,11 @@ public static class SelfTestCopyFixes
         // Only the final outcome is logged: the wait and part-fill states never produce an f_copy
         // line.
         await Until(() => rig.Lines("f_copy").Any());
-        var named = rig.Lines("f_copy").ToArray();
+        var copyLines = rig.Lines("f_copy").ToArray();
         check("...and the window's Log gets ONE line for it (f_copy: name, symbol, kind ok, the same words, the time); waiting and part fills are the row's only",
-            named.Length == 1 && named[0].Contains("\"name\":\"N-A\"") && named[0].Contains("\"kind\":\"ok\"")
-            && named[0].Contains("\"symbol\":\"NQZ6\"") && named[0].Contains("filled 2 @ 20000.5 in ")
-            && named[0].Contains("\"at\":\""));
+            copyLines.Length == 1 && copyLines[0].Contains("\"name\":\"N-A\"") && copyLines[0].Contains("\"kind\":\"ok\"")
+            && copyLines[0].Contains("\"symbol\":\"NQZ6\"") && copyLines[0].Contains("filled 2 @ 20000.5 in ")
+            && copyLines[0].Contains("\"at\":\""));
 
         // n2: the last copy rides along in f_status (last, lastKind, lastAt),
         // with whether it is selected and what was copied
@@ -367,10 +367,10 @@ public static class SelfTestCopyFixes
         broker.DownNote = "Rithmic connection is down: reconnecting";
         rig.Lead(2);
         await Until(() => follower.LastCopy?.Text.Contains("NOT copied") ?? false);
-        var csb = follower.LastCopy!;
+        var missed = follower.LastCopy!;
         check("n4: a leader move a follower could not take because it was not connected is said, with why (never silent)",
-            csb.Kind == "fail"
-            && csb.Text.Contains("NOT copied: not connected when the leader moved (Rithmic connection is down: reconnecting)")
+            missed.Kind == "fail"
+            && missed.Text.Contains("NOT copied: not connected when the leader moved (Rithmic connection is down: reconnecting)")
             && await Until(() => rig.Lines("f_copy").Any(l => l.Contains("not connected when the leader moved"))));
         // n4 continued: the leader's EXIT while that follower is still down,
         // which has nothing to close (it never held the entry), is no failed
@@ -482,9 +482,9 @@ public static class SelfTestCopyFixes
             && seenOn.Headline == "not copying yet: NinjaTrader is starting or not linked"
             && seenOff.Excluded && !seenOn.Excluded
             && !seenOff.Selected && seenOn.Selected);
-        var wLine = rig.Engine.StatusLines().First(l => l.Name == "X-OFF").Json;
+        var offStatus = rig.Engine.StatusLines().First(l => l.Name == "X-OFF").Json;
         check("...and its f_status says so to the add-on: selected false, nothing copied, no warning",
-            wLine.Contains("\"selected\":false") && wLine.Contains("\"copied\":\"\"") && wLine.Contains("\"warn\":\"\""));
+            offStatus.Contains("\"selected\":false") && offStatus.Contains("\"copied\":\"\"") && offStatus.Contains("\"warn\":\"\""));
 
         // back on: the leader enters: the account that is not ticked sends
         // nothing and says nothing (no copy outcome, no Log line), the one
@@ -610,19 +610,19 @@ public static class SelfTestCopyFixes
         Task<bool> Send(string line, CancellationToken c) { heard.Enqueue(line); return Task.FromResult(true); }
         var heldConfig = new FollowerConfig { Name = "NT-HELD", Broker = "ninjatrader", Account = "APEX-1", Multiplier = 1 };
         var aloneConfig = new FollowerConfig { Name = "NT-ALONE", Broker = "ninjatrader", Account = "APEX-2", Multiplier = 1 };
-        var fa = new Follower(heldConfig, new Brokers.NtBrokerSession(heldConfig, Send, () => true));
-        var fb = new Follower(aloneConfig, new Brokers.NtBrokerSession(aloneConfig, Send, () => true));
+        var heldFollower = new Follower(heldConfig, new Brokers.NtBrokerSession(heldConfig, Send, () => true));
+        var aloneFollower = new Follower(aloneConfig, new Brokers.NtBrokerSession(aloneConfig, Send, () => true));
         var config = new BridgeConfig { ParityGraceSeconds = 0, ParitySettleSeconds = 0 };
         config.Copy.Add(new CopyPlanConfig { Root = "*", Followers = CopyPlanConfig.DecodeFollowers("NT-HELD|1|1;NT-ALONE|0|1") });
-        var engine = new CopyEngine(config, new List<Follower> { fa, fb }, wire) { LicensePublicKeyOverride = "" };
+        var engine = new CopyEngine(config, new List<Follower> { heldFollower, aloneFollower }, wire) { LicensePublicKeyOverride = "" };
         running.Add(engine.RunAsync(ct));
-        running.Add(fa.RunAsync(ct));
-        running.Add(fb.RunAsync(ct));
+        running.Add(heldFollower.RunAsync(ct));
+        running.Add(aloneFollower.RunAsync(ct));
         engine.Post(new LeaderMessage { Type = "hello", Session = "copyfixnt0000000", Leader = "Sim101", Armed = true, CopyNews = true });
         engine.Post(new LeaderMessage { Type = "snap_end" });
         foreach (var account in new[] { "APEX-1", "APEX-2" })
             engine.Post(new LeaderMessage { Type = "f_watch_end", Account = account });
-        await Until(() => fa.Usable && fb.Usable && fa.ReconciledGeneration >= 1 && fb.ReconciledGeneration >= 1);
+        await Until(() => heldFollower.Usable && aloneFollower.Usable && heldFollower.ReconciledGeneration >= 1 && aloneFollower.ReconciledGeneration >= 1);
         engine.Post(new LeaderMessage { Type = "position", Ts = DateTime.UtcNow.ToString("o"), Account = "Sim101",
             Instrument = "NQ 12-26", Root = "NQ", Expiry = "2026-12", MarketPosition = "Long", Qty = 1 });
         await Until(() => heard.Any(l => l.Contains("\"type\":\"cmd_place\"") && l.Contains("APEX-1")));
@@ -632,7 +632,7 @@ public static class SelfTestCopyFixes
                            .Split("\"tag\":\"")[1].Split('"')[0];
         engine.Post(new LeaderMessage { Type = "f_order", Account = "APEX-1", Tag = copyTag, Root = "NQ", Expiry = "2026-12",
             Action = "Buy", OrderType = "Market", Qty = 1, Filled = 1, AvgFill = 20000, State = "Filled" });
-        await Until(() => fa.Holding("NQZ6") == 1);
+        await Until(() => heldFollower.Holding("NQZ6") == 1);
 
         // The plan object is changed in place, and _plan_changed tells the engine to read it
         // again.
@@ -651,12 +651,11 @@ public static class SelfTestCopyFixes
             Error = "not selected in Quataro, left alone" });
         check("b3: a NinjaTrader follower the add-on left alone while the bridge holds a copied trade there keeps its count (the trade follows the leader out), and the window's Log is told so",
             await Until(() => heard.Any(l => l.Contains("\"type\":\"flatten_report\"") && l.Contains("NT-HELD") && l.Contains("\"kind\":\"kept\"")))
-            && fa.CopiedText == "NQZ6:+1" && fa.Warning == "");
+            && heldFollower.CopiedText == "NQZ6:+1" && heldFollower.Warning == "");
 
         // the trade closes at the leader; a new one is never opened
-        var big = new LeaderMessage { Type = "position", Ts = DateTime.UtcNow.ToString("o"), Account = "Sim101",
-            Instrument = "NQ 12-26", Root = "NQ", Expiry = "2026-12", MarketPosition = "Flat", Qty = 0 };
-        engine.Post(big);
+        engine.Post(new LeaderMessage { Type = "position", Ts = DateTime.UtcNow.ToString("o"), Account = "Sim101",
+            Instrument = "NQ 12-26", Root = "NQ", Expiry = "2026-12", MarketPosition = "Flat", Qty = 0 });
         // Exactly one exit for APEX-1, and after 200 ms two orders in all: the entry and the exit
         // sent on unticking. The leader going flat adds none.
         check("...its copied trade was closed at once when it was unticked (one exit), and the leader going flat sends nothing more",

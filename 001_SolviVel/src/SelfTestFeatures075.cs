@@ -68,7 +68,7 @@ public static class SelfTestFeatures075
         // show.
         await rig.Plan("U-ON|1|1;U-OFF|1|1");
 
-        // e1: untick while it holds a copied trade: its copy is closed at once at market
+        // untick while it holds a copied trade: its copy is closed at once at market
         rig.Lead(2, "NQ", "Sim101");
         await SelfTestCopyFixes.Until(() => b1.Placed.Count == 1 && b2.Placed.Count == 1, 3000);
         b1.Fill(b1.LastId, 20000, -1, true);
@@ -98,7 +98,7 @@ public static class SelfTestFeatures075
         // leave no position behind (the real broker agrees he holds nothing)
         b2.Set("NQZ6", 0);
 
-        // e2: the leader trades on while it is unticked
+        // the leader trades on while it is unticked
         rig.Lead(3, "NQ", "Sim101");
         // U-ON alone receives the add (2), the exit (3), a GC short (4) and the GC exit (5). b2
         // must stay at 2 throughout.
@@ -153,7 +153,7 @@ public static class SelfTestFeatures075
         b2.Fill(b2.LastId, 20008, -1, true);
         await SelfTestCopyFixes.Until(() => f2.Holding("NQZ6") == 0 && !f2.HasOrdersInFlight);
 
-        // e3: unticked mid-trade (the copied trade was closed) then ticked again in the
+        // unticked mid-trade (the copied trade was closed) then ticked again in the
         // same trade: it sits out: no entry until the leader is flat
         await rig.Plan("U-ON|1|1;U-OFF|1|1");
         // b1 is at 10 here: 8 earlier, 9 for the +1 above, 10 for this add.
@@ -196,7 +196,7 @@ public static class SelfTestFeatures075
         check("...the leader's next move sends the close again (an exit of what the bridge copied, "
               + "never an entry: it does not follow the leader's add)",
             retried && b2.Placed[6] is { Exit: true, Qty: 1, Side: Side.Sell } && Entries(b2) == 3);
-        // Only the leader-side copy is filled. FO-2's re-sent close stays unfilled, so f2 still
+        // Only the leader-side copy is filled. U-OFF's re-sent close stays unfilled, so f2 still
         // holds 1 and Flatten All has a copied trade to close.
         b1.Fill(b1.LastId, 20012, -1, true);
 
@@ -204,7 +204,7 @@ public static class SelfTestFeatures075
         check("...and Flatten All still closes it (it holds a copied trade)", await SelfTestCopyFixes.Until(() =>
             b2.Flattens == 1 && f2.Holding("NQZ6") == 0));
 
-        // e4: armed again, both flat, then a copied trade on the unticked account's row
+        // armed again, both flat, then a copied trade on the unticked account's row
         rig.Engine.Post(new LeaderMessage { Type = "armed", Armed = true });
         b1.Set("NQZ6", 0);
         rig.Lead(0, "NQ", "Sim101");
@@ -272,7 +272,7 @@ public static class SelfTestFeatures075
             bNew.Placed.Count == 0 && fresh.Holding("NQZ6") == 0
             && fresh.ParityWarning.StartsWith("NQZ6: expected 0, has +2", System.StringComparison.Ordinal));
 
-        // e5: an account unticked in every tab gets nothing on any instrument
+        // an account unticked in every tab gets nothing on any instrument
         bNew.Set("NQZ6", 0);
         rig = await SelfTestCopyFixes.StartAsync(ct, running, settleSeconds: 0, copyNews: true, names: new[] { "U-ANY" });
         var bAny = rig.B("U-ANY");
@@ -294,7 +294,7 @@ public static class SelfTestFeatures075
             rig.Lead(-1, p, "Sim101");
             rig.Lead(0, p, "Sim101");
         }
-        // Another negative check: wait a fixed time, then expect b2 to have received nothing.
+        // Another negative check: wait a fixed time, then expect bAny to have received nothing.
         await System.Threading.Tasks.Task.Delay(300);
         check("u8: an account unticked in ALL INSTRUMENTS and in every instrument tab gets no order "
               + "on any instrument (NQ, GC, MNQ, MGC, ES: entries, adds, reversals, exits)",
@@ -437,7 +437,7 @@ public static class SelfTestFeatures075
         // The tag of the first cmd_place line is taken as the text between `"tag":"` and the next
         // quote. The f_order below reports the fill under that tag, so the bridge can tie it to
         // its own order.
-        var tag0 = System.Linq.Enumerable.First(heard, l => l.Contains("\"type\":\"cmd_place\""))
+        var tag0 = heard.First(l => l.Contains("\"type\":\"cmd_place\""))
             .Split("\"tag\":\"")[1].Split('"')[0];
         engine.Post(new LeaderMessage { Type = "f_order", Account = "APEX-9", Tag = tag0, Root = "NQ", Expiry = "2026-12",
             Action = "Buy", OrderType = "Market", Qty = 1, Filled = 1, AvgFill = 20000, State = "Filled" });
@@ -582,18 +582,18 @@ public static class SelfTestFeatures075
         var engine = new CopyEngine(cfg, () => roster.Followers, wire) { Roster = roster };
         roster.Started += engine.OnFollowerStarted;
         // Short timings keep each Check inside the test's waits. The 2 s reply timeout makes
-        // QUIET-1's unanswered login end well before check1's 30 s limit.
+        // QUIET-1's unanswered login end well before RunCheckAsync's 30 s limit.
         engine.Checks.PasswordPoll = System.TimeSpan.FromMilliseconds(20);
         engine.Checks.ReplyTimeout = System.TimeSpan.FromSeconds(2);
         var runEngine = engine.RunAsync(cts.Token);
         int n = 0;
-        // The states a Check can end in. check1 waits for any of them.
+        // The states a Check can end in. RunCheckAsync waits for any of them.
         string[] ends = { "saved", "failed", "refused", "cancelled", "pick_account" };
 
         // one connection's Check to its end, command and answer caught wherever they land:
         // the connection's own wire in the file (the editor's channel) or the broadcast (a
         // saved follower's channel)
-        async Task<(string State, string Text)> check1(string name, string user, string system,
+        async Task<(string State, string Text)> RunCheckAsync(string name, string user, string system,
             string gateway, string password)
         {
             // The id is unique per Check, so earlier Checks' lines never match a later one.
@@ -621,7 +621,7 @@ public static class SelfTestFeatures075
 
         try
         {
-            var r = await check1("Lucid-1", "LT-77", "Rithmic Test", "", "lt-pw");
+            var r = await RunCheckAsync("Lucid-1", "LT-77", "Rithmic Test", "", "lt-pw");
             check("e2: the system picked does not know the User ID (Rithmic: \"user not found\"): "
                   + "the search tries the firm's own system next, Rithmic accepts, it stops there "
                   + "and saves THAT system; the answer says what was tried and Rithmic's words there",
@@ -629,29 +629,29 @@ public static class SelfTestFeatures075
                 && File.ReadAllText(cfgPath).Contains("\"Lucid Trading\"")
                 && r.Text.Contains("Tried first: Rithmic Test: Rithmic says \"7; user not found\""));
             // a wrong password stops the search: one login, nothing else tried, nothing saved
-            r = await check1("RT-A", "RT-1", "Rithmic Test", "", "not-the-pw");
+            r = await RunCheckAsync("RT-A", "RT-1", "Rithmic Test", "", "not-the-pw");
             check("e3: a wrong password (\"invalid login\") stops the search at once: one login "
                   + "only, nothing else tried, nothing saved",
                 r.State == "refused" && tried("RT-1").Count == 1 && !File.ReadAllText(cfgPath).Contains("RT-A"));
             // "13; permission denied" does too
-            r = await check1("NA-A", "NOAPI-1", "Rithmic Test", "", "na-pw");
+            r = await RunCheckAsync("NA-A", "NOAPI-1", "Rithmic Test", "", "na-pw");
             check("e4: \"13; permission denied\" stops the search at once (one login)",
                 r.State == "refused" && tried("NOAPI-1").Count == 1);
             // a login request sent with no answer: may have counted, do only that login
-            r = await check1("QU-A", "QUIET-1", "Rithmic 01", "", "q-pw");
+            r = await RunCheckAsync("QU-A", "QUIET-1", "Rithmic 01", "", "q-pw");
             check("e5: a login request sent with no answer stops the search (it may have counted "
                   + "against the login): one login, nothing else tried",
                 r.State == "failed" && tried("QUIET-1").Count == 1);
             // no system knows the User ID: the system picked, then the other systems that fit,
             // each once (Rithmic Paper Trading, then Rithmic 01; never another firm's system)
-            r = await check1("Nobody-1", "ZZ-9", "Rithmic Test", "", "zz-pw");
+            r = await RunCheckAsync("Nobody-1", "ZZ-9", "Rithmic Test", "", "zz-pw");
             check("e6: a User ID no system knows: the system picked, then only the systems that "
                   + "fit (Rithmic Paper Trading, Rithmic 01), each once; never another firm's "
                   + "system; the answer lists each place and Rithmic's words",
                 r.State == "refused" && tried("ZZ-9").SequenceEqual(new[] { "Rithmic Test", "Rithmic Paper Trading", "Rithmic 01" })
                 && r.Text.Contains("Rithmic Test: Rithmic says") && r.Text.Contains("Rithmic Paper Trading: Rithmic says"));
             // and never more than 6 in one Check (seven systems fit; six are tried)
-            r = await check1("Firm-1", "FF-1", "Firm Alpha", "", "ff-pw");
+            r = await RunCheckAsync("Firm-1", "FF-1", "Firm Alpha", "", "ff-pw");
             check("...and never more than 6 places in one Check and save (seven \"Firm\" systems "
                   + "fit; six are tried)",
                 r.State == "refused" && tried("FF-1").Count == 6
@@ -660,7 +660,7 @@ public static class SelfTestFeatures075
             // refuses every login request, so the system's other gateway has to be tried
             await RithmicDirectory.ListAsync(new Uri(m.Uri), "Rithmic Gateways", "Chicago Area", CancellationToken.None);
             chicago.AcceptNoMore = true;
-            r = await check1("GW-A", "GW-1", "Rithmic Gateways", "Chicago Area", "gw-pw");
+            r = await RunCheckAsync("GW-A", "GW-1", "Rithmic Gateways", "Chicago Area", "gw-pw");
             check("e7: the gateway picked cannot be reached (no login request could be sent): the "
                   + "system's other gateway is tried, accepts, and is saved",
                 r.State == "saved" && chicago.OrderLoginsTried.IsEmpty

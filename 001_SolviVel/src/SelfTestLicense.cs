@@ -425,7 +425,7 @@ public static class SelfTestLog
         }
         finally
         {
-            // Released again in case an exception skipped 365. Otherwise the logger's console
+            // Released again in case an exception skipped the Release above. Otherwise the logger's console
             // writer would stay blocked forever. A second Set is harmless.
             stuck.Release();
             Log.Flush(2000);

@@ -186,13 +186,13 @@ public static class SelfTestPlans
             await Until(() => roster.Followers.All(f => f.InStep("NQZ6")));
             // A standalone planner with the wildcard root and netliq. Only the leader L1 gets
             // values, so the follower's value stays unknown.
-            var pd = new CopyPlanner(() => new List<CopyPlanConfig> { new CopyPlanConfig { Root = "*", Method = "netliq" } });
-            var pf = new Follower(new FollowerConfig { Name = "S-K", Broker = "sim", Multiplier = 1 }, new SolviVel.Brokers.SimBrokerSession("S-K"), null);
-            pd.SetValues("L1", 1e5, 1e5);
-            var pt = pd.Targets("NQ", 2, -2, new[] { pf }, "L1")[pf];
+            var planner = new CopyPlanner(() => new List<CopyPlanConfig> { new CopyPlanConfig { Root = "*", Method = "netliq" } });
+            var follower = new Follower(new FollowerConfig { Name = "S-K", Broker = "sim", Multiplier = 1 }, new SolviVel.Brokers.SimBrokerSession("S-K"), null);
+            planner.SetValues("L1", 1e5, 1e5);
+            var target = planner.Targets("NQ", 2, -2, new[] { follower }, "L1")[follower];
             check("...and for Net Liquidation with an unknown value: a follower still long when the " +
                   "leader reverses goes flat; on the leader's side it keeps what it has",
-                pt.Resolve(1) == 0 && pt.Resolve(-1) == -1 && pt.Resolve(0) == 0);
+                target.Resolve(1) == 0 && target.Resolve(-1) == -1 && target.Resolve(0) == 0);
 
             // Trade-opening sizing, per tab: prealloc and the two by-value methods.
             PostTab("NQ", "Sim2", "prealloc", "S-A|1|2;S-B|1|1;S-C|1|3");

@@ -27,7 +27,7 @@ public static class SelfTestReliability
         {
             try
             {
-                // The room is bound and the web socket accepted by hand, so the test holds the connection and never reads from it, the way a connection the network has stopped passing on looks. The port is looked for first and the room is bound second; when the bind fails because the port has been taken in between, it is looked for again.
+                // The listener is bound and the web socket accepted by hand, so the test holds the connection and never reads from it, the way a connection the network has stopped passing on looks. The port is looked for first and the listener is bound second; when the bind fails because the port has been taken in between, it is looked for again.
                 int tries = 0;
                 while (true)
                 {
@@ -58,7 +58,6 @@ public static class SelfTestReliability
                 // A heartbeat padded to a megabyte, so a few sends fill what the connection can buffer.
                 var heldSend = new Rti.RequestHeartbeat { TemplateId = 18 };
                 heldSend.UserMsg.Add(new string('x', 1024 * 1024));
-                var clock = Stopwatch.StartNew();
                 Exception? failed = null;
 
                 // Keep sending until one send fails or thirty seconds have passed; with nothing read on the other side, a send has to run into its time limit.

@@ -148,7 +148,7 @@ public static partial class SelfTestRithmic
             }
             // The PnL row goes out for the order's account only.
             int net = positions.AddOrUpdate(Key(o.Account, o.Symbol), o.Side == 1 ? size : -size,
-                (_, k) => k + (o.Side == 1 ? size : -size));
+                (_, held) => held + (o.Side == 1 ? size : -size));
             // The held position has already changed, so RealPosition reflects the fill even while
             // the PnL row is withheld.
             if (PnlUpdatesPaused) return;

@@ -26,7 +26,7 @@ public static partial class SelfTestRithmic
             // Replies carry the request's user message back so the client can match them up.
             var echo = env.UserMsg.ToArray();
             // A template id not listed here gets no answer.
-            switch ((int)env.TemplateId)
+            switch (env.TemplateId)
             {
                 case 16: // RequestRithmicSystemInfo -> RithmicSystemInfo
                 {

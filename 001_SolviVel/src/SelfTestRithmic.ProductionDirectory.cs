@@ -42,21 +42,21 @@ public static partial class SelfTestRithmic
             check("...the answer is kept: asking again within the hour asks no host", directory.SystemQuestions + production.SystemQuestions == questions);
 
             // a distrusted host is left out: the next try goes to another host that serves the system
-            var (bottomThatAnswered, _) = await RithmicDirectory.ResolveAsync(entry, "Rithmic 01", "", cts.Token);
+            var (answeredHost, _) = await RithmicDirectory.ResolveAsync(entry, "Rithmic 01", "", cts.Token);
             // Snapshot taken before the distrust: the check requires that the retry asks no host
             // again, so it must use the gateway list already kept.
             var tried = directory.SystemQuestions + production.SystemQuestions + europe.SystemQuestions;
-            RithmicDirectory.Distrust(entry, "Rithmic 01", bottomThatAnswered);
+            RithmicDirectory.Distrust(entry, "Rithmic 01", answeredHost);
             (found, _) = await RithmicDirectory.ResolveAsync(entry, "Rithmic 01", "", cts.Token);
             check("...a host that could not be reached for a login is left out: the next try goes to another host that serves the system",
-                bottomThatAnswered == new Uri(production.Uri)
+                answeredHost == new Uri(production.Uri)
                     && found == new Uri(europe.Uri)
                     && directory.SystemQuestions + production.SystemQuestions + europe.SystemQuestions == tried);
 
             // Stays empty if no IOException is thrown, which makes the Contains check fail.
             var missing = "";
             try { await RithmicDirectory.ResolveAsync(entry, "Phidias Typo", "", cts.Token); }
-            catch (IOException refusal) { missing = refusal.Message; }
+            catch (IOException ex) { missing = ex.Message; }
             // The expected list is alphabetical and includes Rithmic Test, which only the entry
             // point offers.
             check("...a system no host lists is not a refusal, and the message names every system Rithmic's hosts offer",

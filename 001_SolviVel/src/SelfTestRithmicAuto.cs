@@ -28,7 +28,7 @@ public static class SelfTestRithmicAuto
                 await AllConnectionAsync(check, mock, logged);
                 await OneAccountEntriesAsync(check, mock, logged);
                 await RowsWithoutIdsAsync(check, mock, logged);
-                await ReviewOf21OctAsync(check, mock, logged);
+                await ConvertedLoginsAsync(check, mock, logged);
             }
             catch (Exception e)
             {
@@ -382,13 +382,13 @@ public static class SelfTestRithmicAuto
         }
 
         // removing the entry that brought the others in
-        var lg = rig.V("R-ON")!.Login;
+        var login = rig.V("R-ON")!.Login;
         rig.Mark();
         rig.Engine.Post(new LeaderMessage { Type = "cfg_remove", Name = "R-ON" });
         var removed = await Until(() => rig.Result("R-ON", "\"ok\":true"), 8000);
         if (removed) removed = await Until(() => rig.F("R-ON") == null && rig.F("R-ON ON2") == null && rig.F("R-ON ON3") == null, 5000);
         check("auto B6: removing it stops every account of it and logs its one login out (the login it brought the others in on)",
-              removed && !lg.LoggedIn && !rig.InFile("\"R-ON\""));
+              removed && !login.LoggedIn && !rig.InFile("\"R-ON\""));
         Environment.SetEnvironmentVariable(Secrets.EnvName("R-BAD"), null);
         mock.SetRealPosition("NQZ6", 0, "ON2");
     }
@@ -611,14 +611,14 @@ public static class SelfTestRithmicAuto
     }
 
     /// <summary>
-    /// Rule 10 of NOTES 2.7 (review of 21 Oct 2026): an entry of one account converted to several (Rithmic refused
+    /// An entry of one account converted to several (Rithmic refused
     /// to bring the newcomer in) is a login of several like any other - its account is shown unavailable, the login
     /// is kept up and gets the others in again; an entry of one account whose rows already came without account ids
     /// (a login of several accounts whose snapshot carried none) is narrowed down too; a connection whose copying
     /// account is assigned away keeps its follower and is asked for its position updates again on its login when
     /// Rithmic gives the account back.
     /// </summary>
-    static async Task ReviewOf21OctAsync(Action<string, bool> check, SelfTestRithmic.MockRithmic mock, ConcurrentQueue<string> logged)
+    static async Task ConvertedLoginsAsync(Action<string, bool> check, SelfTestRithmic.MockRithmic mock, ConcurrentQueue<string> logged)
     {
         await AloneOnItsPnlConnectionAsync(check, mock, logged);
         await NarrowedConversionAsync(check, mock);
@@ -628,7 +628,7 @@ public static class SelfTestRithmicAuto
     }
 
     /// <summary>
-    /// D1 of the re-review of 21 Oct 2026 (NOTES 2.7 rule 10, second paragraph): a connection of one account turns
+    /// A connection of one account turns
     /// into a login of several when Rithmic adds another account to its login and refuses the orders for it. A live
     /// row without an account id during its own account's exit is then that one account's, and the login is narrowed
     /// to its own account, kept in bridge.json. An "all" connection whose rows come without account ids is narrowed too.
@@ -713,7 +713,7 @@ public static class SelfTestRithmicAuto
         }
     }
 
-    /// <summary>D2 of the re-review: an entry of one account converted while its rows already came without account ids
+    /// <summary>An entry of one account converted while its rows already came without account ids
     /// is a narrowed login of several. Rithmic not listing its account at a reconnect keeps the login up and the
     /// account's row, unavailable, nothing sent to it; listed again, it follows the leader by itself.</summary>
     static async Task NarrowedConversionAsync(Action<string, bool> check, SelfTestRithmic.MockRithmic mock)
@@ -763,7 +763,7 @@ public static class SelfTestRithmicAuto
     }
 
     /// <summary>
-    /// D3 of the re-review (23 Oct 2026): an entry of one account (or one with no Account id, on the account its login
+    /// An entry of one account (or one with no Account id, on the account its login
     /// was on) whose reconnect lists other accounts and not its own keeps its follower and its count: its login becomes
     /// a login of several in place, its account shown unavailable, the others rows, bridge.json keeping the account
     /// that copies. Listed again, the connection uses it again by itself.
@@ -818,7 +818,7 @@ public static class SelfTestRithmicAuto
             mock.SetRealPosition("NQZ6", 0, "W1");
         }
 
-        // D3: an entry of one account whose saved Account id (HQ1) Rithmic no longer lists is a login of several too:
+        // An entry of one account whose saved Account id (HQ1) Rithmic no longer lists is a login of several too:
         // when its reconnect has already stopped on the choice of accounts when the login is turned into a login of
         // several, that turn logs the same login in again by itself (Rithmic does not refuse a login of several)
         mock.Users["mhq"] = ["hold-pass"];
@@ -842,9 +842,9 @@ public static class SelfTestRithmicAuto
     }
 
     /// <summary>
-    /// D4 of the re-review (23 Oct 2026): a connection of one account whose account Rithmic assigns away and then gives
+    /// A connection of one account whose account Rithmic assigns away and then gives
     /// back (76) while its login runs is asked for its position updates again on the session that is up, with no new
-    /// login (rule 11, second paragraph).
+    /// login.
     /// </summary>
     static async Task OneAccountGivenBackAsync(Action<string, bool> check, SelfTestRithmic.MockRithmic mock)
     {
@@ -870,8 +870,8 @@ public static class SelfTestRithmicAuto
     }
 
     /// <summary>
-    /// D5 of the re-review (23 Oct 2026): accounts Rithmic hands in afterwards - by name at a later login, or by an
-    /// update while a session runs - must stay where a narrowed login put them (NOTES.md 2.7 rule 10, first paragraph):
+    /// Accounts Rithmic hands in afterwards - by name at a later login, or by an
+    /// update while a session runs - must stay where a narrowed login put them:
     /// a row marked unavailable, nothing asked for, and no logins for them.
     /// </summary>
     static async Task NarrowedNewcomersAsync(Action<string, bool> check, SelfTestRithmic.MockRithmic mock)
@@ -959,7 +959,7 @@ public static class SelfTestRithmicAuto
                                          string followersJson, string[]? extraNames = null, bool keepFolder = false, string folder = "")
         {
             var rig = new Rig { keepFolder = keepFolder || folder.Length > 0, names = [.. names.Concat(extraNames ?? [])] };
-            foreach (var walletName in names) Environment.SetEnvironmentVariable(Secrets.EnvName(walletName), password);
+            foreach (var name in names) Environment.SetEnvironmentVariable(Secrets.EnvName(name), password);
             rig.Folder = folder.Length > 0 ? folder : System.IO.Path.Combine(System.IO.Path.GetTempPath(), "QuataroAutoTest-" + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(rig.Folder);
             rig.Path = System.IO.Path.Combine(rig.Folder, "bridge.json");

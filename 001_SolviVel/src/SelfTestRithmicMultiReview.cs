@@ -90,7 +90,7 @@ public static class SelfTestRithmicMultiReview
         var config = BridgeConfig.Load(path);
         config.RithmicEntryUri = mock.Uri;
         var wire = new BridgeWire();
-        var roster = new FollowerRoster(config, path, new RequestMeter(requestsPerSecond: 0), wire, cts.Token);
+        var roster = new FollowerRoster(config, path, new RequestMeter(warnPerHour: 0), wire, cts.Token);
         var engine = new CopyEngine(config, () => roster.Followers, wire) { Roster = roster };
         roster.Started += engine.OnFollowerStarted;
         var run = engine.RunAsync(cts.Token);
@@ -111,13 +111,13 @@ public static class SelfTestRithmicMultiReview
             converted.AccountsSeen = "SIB1;SIB2;SIB3;SIB4;SIB5;SIB6";
             // An empty reply means the save was accepted. The check below expects exactly that.
             var conversion = await roster.SaveCheckedAsync(converted);
-            var customName = await Until(() =>
+            var bothUp = await Until(() =>
                 Link("P") is { IsConnected: true, PositionsKnown: true } && Link("P SIB6") is { IsConnected: true }, 15000);
             // Only SIB6 gets a line of its own. Every other account of the login is either P's own
             // or left out.
             var lines = roster.AccountLines().ToList();
             check("multi review: an entry of one account (P on SIB1) turned into All accounts beside entries of one account on the same login (\"P SIB2\", P-3) and NinjaTrader followers (N-4 on SIB4, one named \"P SIB5\") is accepted and brings in only SIB6 besides its own; each account left out is said, SIB4 as the NinjaTrader follower's (it was brought in and blocked)",
-                up && conversion == "" && customName && lines.Count == 1 && lines[0].Name == "P SIB6"
+                up && conversion == "" && bothUp && lines.Count == 1 && lines[0].Name == "P SIB6"
                 && Follower("P SIB4") == null
                 && Logged("account SIB2 is left out of this connection (\"P SIB2\" already follows it)")
                 && Logged("account SIB3 is left out of this connection (\"P-3\" already follows it)")
@@ -129,23 +129,23 @@ public static class SelfTestRithmicMultiReview
 
             // With P on All accounts an entry may change flat — a new multiplier, switched off and
             // on, and the NinjaTrader follower switched on — and it stays as it was besides that change.
-            var backup = new List<string>();
+            var saveResults = new List<string>();
             // ChangeAsync clones the saved entry each time, so every change builds on the one
             // saved before it.
-            backup.Add(await ChangeAsync("P-3", c => c.Multiplier = 2));
-            backup.Add(await ChangeAsync("P-3", c => c.Enabled = false));
+            saveResults.Add(await ChangeAsync("P-3", c => c.Multiplier = 2));
+            saveResults.Add(await ChangeAsync("P-3", c => c.Enabled = false));
             // Multiplier is set back to 1 here, because the check below expects P-3 saved as
             // enabled with multiplier 1 on SIB3.
-            backup.Add(await ChangeAsync("P-3", c => { c.Enabled = true; c.Multiplier = 1; }));
-            backup.Add(await ChangeAsync("P SIB2", c => c.Enabled = false));
-            backup.Add(await ChangeAsync("P SIB2", c => c.Enabled = true));
-            backup.Add(await ChangeAsync("N-4", c => c.Multiplier = 2));
-            backup.Add(await ChangeAsync("N-4", c => c.Enabled = true));
+            saveResults.Add(await ChangeAsync("P-3", c => { c.Enabled = true; c.Multiplier = 1; }));
+            saveResults.Add(await ChangeAsync("P SIB2", c => c.Enabled = false));
+            saveResults.Add(await ChangeAsync("P SIB2", c => c.Enabled = true));
+            saveResults.Add(await ChangeAsync("N-4", c => c.Multiplier = 2));
+            saveResults.Add(await ChangeAsync("N-4", c => c.Enabled = true));
             // N-4 is switched back off. The check expects it disabled but keeping multiplier 2.
-            backup.Add(await ChangeAsync("N-4", c => c.Enabled = false));
-            backup.Add(await ChangeAsync("P SIB5", c => c.Multiplier = 2));
+            saveResults.Add(await ChangeAsync("N-4", c => c.Enabled = false));
+            saveResults.Add(await ChangeAsync("P SIB5", c => c.Multiplier = 2));
             check("multi review ORD-2/L1/F1/L2/F2: after P went to All accounts each of them, flat, still saves as itself: a new multiplier, switched off and on (Connections, or a grid tick), the NinjaTrader follower switched on",
-                backup.All(s => s == "") && roster.Saved("P-3") is { Enabled: true, Multiplier: 1, AccountId: "SIB3" }
+                saveResults.All(s => s == "") && roster.Saved("P-3") is { Enabled: true, Multiplier: 1, AccountId: "SIB3" }
                 && roster.Saved("P SIB2") is { Enabled: true } && roster.Saved("N-4") is { Enabled: false, Multiplier: 2 }
                 && roster.Saved("P SIB5") is { Multiplier: 2 }
                 && roster.CheckCandidate(roster.Saved("P SIB2")!.Clone()) == ""

@@ -72,7 +72,7 @@ public static class SelfTestRoster
             check("a follower added from the Connections tab starts at once, without a restart",
                 await Until(() => roster.Followers.Any(f => f.Name == "P-B")));
             check("...and is saved to bridge.json", Saved(path, "") && Saved(path, "\"multiplier\": 2"));
-            check("...and lines up with the leader", await Until(() => Roster(roster, "P-B").ReconciledGeneration >= 1, 4000));
+            check("...and lines up with the leader", await Until(() => FollowerNamed(roster, "P-B").ReconciledGeneration >= 1, 4000));
             engine.Post(Position(1));
             check("...and copies the next trade (x2)", await Until(() => Pos(roster, "P-A") == 1 && Pos(roster, "P-B") == 2));
 
@@ -120,7 +120,7 @@ public static class SelfTestRoster
 
             // -- the squawk: Bloomberg Radio with nothing set up --
             check("with nothing set, the squawk is Bloomberg Radio, live (no window, no sign-in)", squawkDefaultIsRadio);
-            await RadioChecksAsync(check, config, engine, squawk, station, radioOut, dir, out_ => Saved(path, out_));
+            await RadioChecksAsync(check, config, engine, squawk, station, radioOut, dir, text => Saved(path, text));
 
             // -- the headlines are read aloud --
             config.Squawk.Source = "headlines";
@@ -298,12 +298,12 @@ public static class SelfTestRoster
                 && !SquawkConfig.IsTradeDay(null));
             int heardBeforeTd = heard.Count;
             engine.Post(new LeaderMessage { Type = "cfg_squawk", Source = "page", Url = "https://members.tradeday.com/" });
-            bool gge = await Until(() => Saved(path, "\"url\": \"https://members.tradeday.com/\"")
+            bool tradeDaySaved = await Until(() => Saved(path, "\"url\": \"https://members.tradeday.com/\"")
                 && Saved(path, "\"source\": \"page\""));
             engine.Post(new LeaderMessage { Type = "squawk", Play = true });
             // the player from the previous check is still listening on the same connection
             check("TradeDay's live squawk is saved as the \"page\" source with the members site's address, and PLAY sends the player exactly that address",
-                gge && await Until(() => heard.Skip(heardBeforeTd)
+                tradeDaySaved && await Until(() => heard.Skip(heardBeforeTd)
                     .Any(l => l.Contains("\"cmd\":\"play\"") && l.Contains("\"url\":\"https://members.tradeday.com/\""))
                     && squawk.LastState.Contains("\"playing\":true")));
             engine.Post(new LeaderMessage { Type = "squawk", Play = false });
@@ -439,7 +439,7 @@ public static class SelfTestRoster
         return f != null && f.Broker.Positions().TryGetValue("NQZ6", out int q) ? q : 0;
     }
 
-    private static Follower Roster(FollowerRoster roster, string name) =>
+    private static Follower FollowerNamed(FollowerRoster roster, string name) =>
         roster.Followers.First(f => f.Name == name);
 
     private static bool Saved(string path, string text) => File.ReadAllText(path).Contains(text);
