@@ -1,4 +1,4 @@
-// A stand-in for the WebView2 browser engine, which cannot run here: only what QuataroSquawk (Native.cs) calls.
+// A stand-in for the WebView2 browser engine, which cannot run here: only what QuataroSquawk (Program.cs) calls.
 using System;
 using System.IO;
 using System.Net;

@@ -1,4 +1,4 @@
-// A stand-in for the WebView2 browser engine, which cannot run here: only what QuataroSquawk (Native.cs) calls.
+// A stand-in for the WebView2 browser engine, which cannot run here: only what QuataroSquawk (Program.cs) calls.
 namespace Microsoft.Web.WebView2.Core;
 
 /// <summary>How a navigation ended: IsSuccess from the server's answer, WebErrorStatus why it failed.</summary>
