@@ -135,11 +135,11 @@ public sealed class PlayerForm : Form
             // Audio inside a web page is subject to the browser autoplay
             // policy; server-initiated tunings have no user gesture, so the
             // flag is mandatory.
-            var user = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            var userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Quataro", "squawk-browser");
             var options = new CoreWebView2EnvironmentOptions(
                 "--autoplay-policy=no-user-gesture-required");
-            var environment = await CoreWebView2Environment.CreateAsync(null, user, options);
+            var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
             controller = await environment.CreateCoreWebView2ControllerAsync(Handle);
             controller.Bounds = ClientRectangle;
             controller.IsVisible = true;
@@ -247,15 +247,14 @@ public sealed class PlayerForm : Form
                 {
                     // A command must never stop the channel: one bad command
                     // surfaces as a note, and reading goes on.
-                    var text = line;
-                    var done = OnUi(() => HandleAsync(text));
+                    var done = OnUi(() => HandleAsync(line));
                     if (done is null) return;
                     // Each command is awaited before the next line is read, so commands take
                     // effect in the order sent.
                     try { await done; }
                     catch (Exception ex) when (!ct.IsCancellationRequested)
                     {
-                        Trace("command failed: " + text + ": " + ex);
+                        Trace("command failed: " + line + ": " + ex);
                         note = "that command failed: " + ex.Message;
                         await SendStateAsync();
                     }
@@ -532,22 +531,22 @@ public static class SquawkPages
     /// </summary>
     public static string? ToRemember(string configured, string now)
     {
-        if (!Web(configured, out var start) || !Web(now, out var @cur)) return null;
+        if (!TryWebAddress(configured, out var start) || !TryWebAddress(now, out var current)) return null;
         // A starting URL with a query, fragment or account details is not
         // one to pair a remembered page with.
         if (start.Query.Length > 0 || start.Fragment.Length > 0 || start.UserInfo.Length > 0) return null;
         // SchemeAndServer covers scheme, host and port. So http against https, or a different
         // port, counts as another site.
-        if (Uri.Compare(start, @cur, UriComponents.SchemeAndServer,
+        if (Uri.Compare(start, current, UriComponents.SchemeAndServer,
                 UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0)
             return null;
-        if (@cur.Query.Length > 0 || @cur.UserInfo.Length > 0) return null;
-        if (IsSignInPage(@cur.AbsolutePath)) return null;
-        if (string.Equals(@cur.AbsolutePath.TrimEnd('/'), start.AbsolutePath.TrimEnd('/'),
+        if (current.Query.Length > 0 || current.UserInfo.Length > 0) return null;
+        if (IsSignInPage(current.AbsolutePath)) return null;
+        if (string.Equals(current.AbsolutePath.TrimEnd('/'), start.AbsolutePath.TrimEnd('/'),
                 StringComparison.OrdinalIgnoreCase))
             return null;
         // The address up to its path, without the fragment.
-        var page = @cur.GetLeftPart(UriPartial.Path);
+        var page = current.GetLeftPart(UriPartial.Path);
         // A tab or line break would break the one-line, tab-separated record.
         return page.IndexOfAny(['\t', '\r', '\n']) < 0 ? page : null;
     }
@@ -661,7 +660,7 @@ public static class SquawkPages
     }
 
     // An absolute https or http address.
-    private static bool Web(string? text, [NotNullWhen(true)] out Uri? uri)
+    private static bool TryWebAddress(string? text, [NotNullWhen(true)] out Uri? uri)
     {
         uri = null;
         if (string.IsNullOrWhiteSpace(text)
