@@ -32,16 +32,22 @@ public class BridgeTests
             _ = Task.Run(async () => { string? l; while ((l = await reader.ReadLineAsync()) != null) heard.Enqueue(l); });
             var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true, NewLine = "\n" };
             const string nq = "\"instrument\":\"NQ 12-26\",\"root\":\"NQ\",\"expiry\":\"2026-12\",\"account\":\"Sim101\"";
-            // Each follower's f_status line saying what it holds.
-            async Task<bool> Holding(string one, string two)
+            // Each follower's f_status lines, saying what it holds and whether it is connected.
+            bool Says(string name, string text) => heard.Any(l => l.Contains("\"type\":\"f_status\"")
+                && l.Contains($"\"name\":\"{name}\"") && l.Contains(text));
+            async Task<bool> Until(Func<bool> ok)
             {
-                bool Says(string name, string pos) => heard.Any(l => l.Contains("\"type\":\"f_status\"")
-                    && l.Contains($"\"name\":\"{name}\"") && l.Contains($"\"pos\":\"{pos}\""));
                 for (var i = 0; i < 200; i++, await Task.Delay(100))
-                    if (Says("SIM-1", one) && Says("SIM-2", two)) return true;
+                    if (ok()) return true;
                 return false;
             }
+            Task<bool> Holding(string one, string two) =>
+                Until(() => Says("SIM-1", $"\"pos\":\"{one}\"") && Says("SIM-2", $"\"pos\":\"{two}\""));
 
+            // Both followers are up before the leader speaks: a follower that lines up after the
+            // leader has moved does not join that trade.
+            Assert.True(await Until(() => Says("SIM-1", "\"connected\":true") && Says("SIM-2", "\"connected\":true")),
+                string.Join("\n", heard));
             foreach (var line in new[]
             {
                 "{\"type\":\"hello\",\"leader\":\"Sim101\",\"session\":\"bridgetest\",\"armed\":true}",
